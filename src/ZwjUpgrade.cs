@@ -2,21 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Network;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using Common.Resource;
 using Common;
 using System.Linq;
 using Tftp.Net;
 using System.Threading;
-using LogFile = Common.LogFile;
-using BTSZipSharp;
-using System.Security.Cryptography;
 
 namespace Upgrade
 {
-    public delegate void UpgradeResultHandle(object sender, EventArgs e, bool success, Network.Client client, Common.Device dev);
-
     /// <summary>
     /// 中位机升级类
     /// </summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Data;
 using System.Linq;
 using Network;
@@ -659,6 +658,14 @@ namespace Upgrade
 
             //启动超时线程
             StartTimeOutThread(row);
+        }
+
+        /// <summary>
+        /// 超时重发一个通道的迁移
+        /// </summary>
+        private void RunSendMove(UpdateDevInfo row)
+        {
+            RunSingleMoveTestData(row.NewDevType, row.DicMoveChl[row.DevSourceID], row.DevSourceID, row.GuidMove);
         }
     }
 }

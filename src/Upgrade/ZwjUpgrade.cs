@@ -1,10 +1,8 @@
 using System;
-using System.Text;
 using System.IO;
 using System.Windows.Forms;
 using Network;
 using Common;
-using System.Collections.Generic;
 using UPGRADE_ZWJ;
 using System.Linq;
 

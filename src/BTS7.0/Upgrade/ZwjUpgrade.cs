@@ -4,11 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using Common;
 using Network;
 using Common.Resource;
-using Tftp.Net;
 using BTSZip;
 
 namespace Upgrade
@@ -588,7 +586,7 @@ namespace Upgrade
                 if (fsReadData != null) fsReadData.Close();
             }
         }
-        public void SetStatus(UpdateDevInfo row, UpdateZwjStatus.type t, string strToolTip)
+        public void SetStatus(UpdateDevInfo row, UpdateZwjStatus.type t, string strToolTip = "")
         {
             if (t > UpdateZwjStatus.type.Failed && !_isRunningUpdate)
             {
@@ -674,6 +672,7 @@ namespace Upgrade
                 ev.FixID = _fixID;
                 ev.Success = bSuccess;
                 ev.ErrCode = strErrCode;
+                OnUpgradeResult(this, ev);
             }
         }
 

@@ -37,8 +37,13 @@ namespace Upgrade
             ResetMap,
             ChlParal,
             AdapterMap,
-            Finish, 
             Failed, 
+            Finish, 
+
+            sendPara = Wait,
+            TftpUpgrade = OldZwjInfo,
+            GetZWJInfo = Failed,
+            ToSetMoveChl = WaitRestart,
         }
         private type _value;
         public type Value { get { return _value; } set { _value = value; } }

@@ -7,7 +7,6 @@ using Common.Resource;
 using UPGRADE_ZWJ;
 using Network;
 using Tftp.Net;
-using System.Windows.Forms;
 namespace Upgrade
 {
     public partial class ZwjUpgrade :IStepDownloadStepGuidFile  

@@ -1,4 +1,3 @@
-using BTSCS;
 using BTSPLUS;
 using Common;
 using Common.Resource;
@@ -11,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Upgrade
 {

@@ -1,7 +1,5 @@
 namespace Upgrade
 {
-    using System.Windows.Forms;
-    using UpgradeCL.Properties;
 
     // 提供一些自定义事件
 
@@ -21,5 +19,9 @@ namespace Upgrade
         ZWJ_4S_5X = 4,// 4s 5V通道
         ZWJ_4S_N = 10000, // 4s 其他机型
         ZWJ_6S_0X = 20000,// 6s机型
+        DigDev = 30000,
+
+        NONE = ZWJ_4S_1X,
+        low = ZWJ_4S_1X,
     }
 }

@@ -1,9 +1,7 @@
 namespace Upgrade
 {
-    using BTSPLUS;
     using Common;
     using Common.Resource;
-    using DataSim;
     using Network;
     using System;
     using System.Collections.Generic;
@@ -41,10 +39,16 @@ namespace Upgrade
             BackupData,     // 备份数据
             Recovery,       // 还原
             Smooth8X,   // 历史数据接续
+            SmoothInZwj,
+            HisContinue,
             reserve,
             reserveWait,
             reserveRunning,
             reserveFinish,
+
+            UpgradeNormal = UpgradeDirect,
+            ReserveDownload = reserve,
+            normalFinish = reserveFinish,
         }
 
         private void RunSingleMoveTestData(Common.DevType.type newDevType, Common.Channel chl, int index, byte[] guid)

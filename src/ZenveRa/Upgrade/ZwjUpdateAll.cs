@@ -1,13 +1,8 @@
-using BTSZipSharp;
 using Common;
 using CommonCtrl.CommonDev;
-using Network;
-using Proto;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
-using BTSDALib;
 using Network;
 using System.Threading;
 using Tuple4 = System.Tuple<Common.Channel, uint, uint, byte[]>;
 using TupleChlTestID = System.Tuple<Common.Channel, uint>;
 using NdcEs = System.Tuple<Common.Ndc.NdcFile, uint, Common.Channel>;
 using Common.Ndc;
-using Common.Nda;
 
 namespace Upgrade
 {

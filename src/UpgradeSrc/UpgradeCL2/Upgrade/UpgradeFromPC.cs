@@ -1,16 +1,7 @@
-using System.Windows.Forms;
-using System.Security.Cryptography;
 
-using System.Data.OleDb;
-using BTSPLUS;
-using Common;
-using Common.Resource;
 using Network;
-using UpgradeCL.Properties;
 
-using CommonCtrl;
 
-using System.Diagnostics.Eventing.Reader;
 
 
 namespace Upgrade

@@ -1,0 +1,138 @@
+// Stand-in for the battery-test server and the middle machines it commands (not the real server):
+// an in-process server registered under an address, holding devices, channels and the database tables
+// the upgrade module reads; it answers the clients' commands from that state on a background thread.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using Common;
+using Network;
+
+namespace StandIn
+{
+    public partial class Server : IDisposable
+    {
+        private static readonly ConcurrentDictionary<string, Server> _running = new ConcurrentDictionary<string, Server>();
+
+        private readonly List<OnLine> _clients = new List<OnLine>();
+        private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+
+        public string IP { get; private set; }
+        public DataSet Db { get; } = new DataSet();
+        public List<Machine> Machines { get; } = new List<Machine>();
+        public bool AllowGetLastDfTime { get; set; } = true;
+        public bool AllowNegativeRange { get; set; } = true;
+
+        public Server(string ip)
+        {
+            IP = ip;
+            new Thread(() => { foreach (var a in _queue.GetConsumingEnumerable()) a(); }) { IsBackground = true, Name = "StandIn.Server" }.Start();
+            _running[ip] = this;
+        }
+
+        public static Server Find(string ip)
+        {
+            Server s;
+            return ip != null && _running.TryGetValue(ip, out s) ? s : null;
+        }
+
+        public static DataTable Table(string ip, string name)
+        {
+            var s = Find(ip);
+            if (s == null) throw new InvalidOperationException("no server at " + ip);
+            lock (s.Db) return s.Db.Tables.Contains(name) ? s.Db.Tables[name] : s.Db.Tables.Add(name);
+        }
+
+        public IEnumerable<Device> Devices() { lock (Machines) return Machines.Select(m => m.Device).ToList(); }
+
+        public IEnumerable<Channel> Channels() { lock (Machines) return Machines.SelectMany(m => m.Channels).ToList(); }
+
+        public Machine Machine(DevType.type devType, ushort devID)
+        {
+            lock (Machines) return Machines.FirstOrDefault(m => m.Device.DevType == devType && m.Device.DevID == devID);
+        }
+
+        public bool Attach(OnLine client)
+        {
+            lock (_clients) _clients.Add(client);
+            return true;
+        }
+
+        public void Detach(OnLine client)
+        {
+            lock (_clients) _clients.Remove(client);
+        }
+
+        // Queues an event for one client (or, with to == null, every main client) as the network thread would.
+        public void Post(OnLine to, NetEvent e)
+        {
+            _queue.Add(() =>
+            {
+                List<OnLine> targets;
+                lock (_clients) targets = to != null ? _clients.Where(c => c == to).ToList() : _clients.OfType<Client>().Cast<OnLine>().ToList();
+                foreach (var c in targets) c.Raise(e);
+            });
+        }
+
+        public void Command(OnLine from, string cmd, object[] args)
+        {
+            LogFile.LogDebug(string.Format("StandIn <- {0} {1}", cmd, string.Join(", ", args.Select(a => a == null ? "null" : a.ToString()))));
+            _queue.Add(() => Handle(from, cmd, args));
+        }
+
+        partial void OnCommand(OnLine from, string cmd, object[] args, ref bool handled);
+
+        private void Handle(OnLine from, string cmd, object[] args)
+        {
+            bool handled = false;
+            try
+            {
+                OnCommand(from, cmd, args, ref handled);
+            }
+            catch (Exception ex)
+            {
+                LogFile.LogErr("StandIn: " + ex);
+                handled = true;
+            }
+            if (!handled) LogFile.LogErr("StandIn: no answer for " + cmd);
+        }
+
+        public void AttachBackup(UpgradeZwjClient client) { }
+
+        public uint HisContinue(Client from, Channel chl, uint testID, Channel hisChl, uint hisTestID, byte[] es, Common.Ndc.NdcFile ndc, Step step,
+            uint seqID, bool bMove, bool bLast, uint runIndex, uint stepIndex, uint maxSeqID, StepStartXmlInfo info)
+        {
+            return 0;
+        }
+
+        // Re-keys rows of a table from the device's old type to its new type.
+        public void MoveDevUid(string table, DevType.type oldType, DevType.type newType, int devID)
+        {
+            var t = Table(IP, table);
+            if (!t.Columns.Contains("dev_uid")) return;
+            foreach (DataRow r in t.Select("dev_uid = " + ValueValidate.MakeDevUid((byte)oldType, devID)))
+                r["dev_uid"] = ValueValidate.MakeDevUid((byte)newType, devID);
+        }
+
+        public void Dispose()
+        {
+            Server s;
+            _running.TryRemove(IP, out s);
+            _queue.CompleteAdding();
+        }
+    }
+
+    // One simulated middle machine.
+    public class Machine
+    {
+        public Device Device { get; } = new Device { IsOnline = true };
+        public List<Channel> Channels { get; } = new List<Channel>();
+        public string IP { get; set; }
+        public string Serial { get; set; } = string.Empty;
+        public DateTime LastDf { get; set; } = DateTime.MinValue;
+        public string FlashDir { get; set; }
+        public List<string> BackupVersions { get; } = new List<string>();
+    }
+}
