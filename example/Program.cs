@@ -1,0 +1,26 @@
+// The host's part: start the stand-in server from a devices file, connect, open the upgrade window.
+// Example.exe <devices file> <device type> <device IDs, comma separated>
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Windows.Forms;
+using Common;
+using Upgrade;
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        string svrIP = ConfigurationManager.AppSettings["ServerIP"] ?? "127.0.0.1";
+        StandIn.Server.Start(svrIP, args[0]);
+        var client = new Network.Client();
+        client.Connect(svrIP);
+
+        var devType = (DevType.type)Enum.Parse(typeof(DevType.type), args[1]);
+        var ids = args[2].Split(',').Select(ushort.Parse).ToList();
+        var form = new ZwjUpdateAll(client, devType, ids);
+        form.Upgrade.SvrIP = svrIP;
+        Application.Run(form);
+    }
+}
