@@ -31,12 +31,17 @@ namespace Tests
     {
         public bool Answer { get; set; } = true;
         public int Tips { get; private set; }
+        public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
 
         public void ShowTip() { Tips++; }
 
         public void SetEnable(bool bEnable) { }
 
-        public bool ShowMessageBox(string strMsg, bool bCheck = false) { return Answer; }
+        public bool ShowMessageBox(string strMsg, bool bCheck = false)
+        {
+            lock (Messages) Messages.Add(strMsg);
+            return Answer;
+        }
 
         public void OnReserveStart() { }
     }

@@ -68,7 +68,7 @@ namespace StandIn
                         LoadMachine(ParseType(head[1]), ushort.Parse(head[2]), keys);
                         break;
                     case "channel":
-                        var chl = Machine(ParseType(head[1]), ushort.Parse(head[2])).Channels.First(c => c.UnitID == int.Parse(head[3]) && c.ChlID == int.Parse(head[4]));
+                        var chl = FindMachine(ParseType(head[1]), ushort.Parse(head[2])).Channels.First(c => c.UnitID == int.Parse(head[3]) && c.ChlID == int.Parse(head[4]));
                         SetChannel(chl, keys);
                         break;
                     case "table":
@@ -99,6 +99,7 @@ namespace StandIn
                 SetChannel(chl, keys);
                 m.Channels.Add(chl);
             }
+            m.ReportDevInfo();
             lock (Machines) Machines.Add(m);
         }
 

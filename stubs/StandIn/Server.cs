@@ -49,7 +49,7 @@ namespace StandIn
 
         public IEnumerable<Channel> Channels() { lock (Machines) return Machines.SelectMany(m => m.Channels).ToList(); }
 
-        public Machine Machine(DevType.type devType, ushort devID)
+        public Machine FindMachine(DevType.type devType, ushort devID)
         {
             lock (Machines) return Machines.FirstOrDefault(m => m.Device.DevType == devType && m.Device.DevID == devID);
         }
@@ -68,10 +68,11 @@ namespace StandIn
         // Queues an event for one client (or, with to == null, every main client) as the network thread would.
         public void Post(OnLine to, NetEvent e)
         {
-            _queue.Add(() =>
+            Enqueue(() =>
             {
                 List<OnLine> targets;
                 lock (_clients) targets = to != null ? _clients.Where(c => c == to).ToList() : _clients.OfType<Client>().Cast<OnLine>().ToList();
+                LogFile.LogDebug("StandIn -> " + e.MsgType + " to " + targets.Count);
                 foreach (var c in targets) c.Raise(e);
             });
         }
@@ -79,7 +80,14 @@ namespace StandIn
         public void Command(OnLine from, string cmd, object[] args)
         {
             LogFile.LogDebug(string.Format("StandIn <- {0} {1}", cmd, string.Join(", ", args.Select(a => a == null ? "null" : a.ToString()))));
-            _queue.Add(() => Handle(from, cmd, args));
+            Enqueue(() => Handle(from, cmd, args));
+        }
+
+        // A stopped server takes nothing more, as a closed connection would.
+        private void Enqueue(Action a)
+        {
+            try { _queue.Add(a); }
+            catch (InvalidOperationException) { }
         }
 
         partial void OnCommand(OnLine from, string cmd, object[] args, ref bool handled);
@@ -98,8 +106,6 @@ namespace StandIn
             }
             if (!handled) LogFile.LogErr("StandIn: no answer for " + cmd);
         }
-
-        public void AttachBackup(UpgradeZwjClient client) { }
 
         public uint HisContinue(Client from, Channel chl, uint testID, Channel hisChl, uint hisTestID, byte[] es, Common.Ndc.NdcFile ndc, Step step,
             uint seqID, bool bMove, bool bLast, uint runIndex, uint stepIndex, uint maxSeqID, StepStartXmlInfo info)
@@ -121,18 +127,7 @@ namespace StandIn
             Server s;
             _running.TryRemove(IP, out s);
             _queue.CompleteAdding();
+            lock (Machines) Machines.ForEach(m => m.CloseTftp());
         }
-    }
-
-    // One simulated middle machine.
-    public class Machine
-    {
-        public Device Device { get; } = new Device { IsOnline = true };
-        public List<Channel> Channels { get; } = new List<Channel>();
-        public string IP { get; set; }
-        public string Serial { get; set; } = string.Empty;
-        public DateTime LastDf { get; set; } = DateTime.MinValue;
-        public string FlashDir { get; set; }
-        public List<string> BackupVersions { get; } = new List<string>();
     }
 }

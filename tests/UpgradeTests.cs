@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Linq;
+using Common;
+using Upgrade;
+using Xunit;
+using R = Common.Resource.Resource;
+
+namespace Tests
+{
+    public class UpgradeTests
+    {
+        private static readonly string Machines = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../machines.ini");
+
+        // Job 3: a 4S_4 package over a 4S_4 machine: backup, TFTP push of update.img, install, restart, Finish.
+        [Fact]
+        public void DirectUpgradeOf4XMachinePushesTheImageAndFinishes()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            {
+                const string ver = "4S_4.21.00_B_20240401_00";
+                byte[] img = Rig.Image(ver, "new firmware");
+                Assert.Null(rig.Start(Rig.Package(ver, img)));
+                rig.WaitDone();
+                Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(3).UpgradeStatus);
+                Ui.Until(() => rig.Row(3).NewVerStr == ver);
+                Assert.Equal(img, rig.Server.FindMachine(DevType.type.BTS8510, 3).Received["update.img"]);
+                Assert.Equal(1, rig.Parent.Tips);
+            }
+        }
+
+        // Job 4: a 4S_1 .bin package, smooth, over a 1X machine: backup, packets, restart, Finish.
+        [Fact]
+        public void SmoothUpgradeOf1XMachineSendsTheBinAndFinishes()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeSmooth, DevType.type.SCZT_V3, 4))
+            {
+                string bin = Path.Combine(Path.GetTempPath(), "4S_1.06.00.bin");
+                var buf = new byte[3000];
+                foreach (int i in new[] { 3, 7, 11, 15, 19, 27 }) buf[i] = 0xEA; // ARM vector table
+                BitConverter.GetBytes(6u).CopyTo(buf, 512);
+                File.WriteAllBytes(bin, buf);
+                Assert.Null(rig.Start(bin));
+                rig.WaitDone();
+                Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(4).UpgradeStatus);
+                Ui.Until(() => rig.Row(4).NewVerStr == "4S_1.06.00");
+                Assert.Equal(2, rig.Server.Backups[4]["4S_1.05.00"].Count);
+            }
+        }
+
+        // Job 10: a machine that refuses the image (MD5 error 201) fails its row and notifies the host.
+        [Fact]
+        public void RefusedImageFailsTheRowAndRaisesTheResult()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            {
+                const string ver = "4S_4.21.00_B_20240401_00";
+                Assert.Null(rig.Start(Rig.Package(ver, Rig.Image(ver, "new firmware", corrupt: true))));
+                rig.WaitDone();
+                Assert.Equal(UpdateZwjStatus.type.Failed, rig.Row(3).UpgradeStatus);
+                Assert.Equal(R.upgradeMd5Err, rig.Row(3).ToolTip);
+                var result = Assert.Single(rig.Results);
+                Assert.False(result.Success);
+                Assert.Contains(rig.Row(3), rig.Upgrade.GetFailedRow());
+            }
+        }
+
+        // Package rules: empty path, missing file, renamed package, other compatibility node, roll-back.
+        [Fact]
+        public void PackageRulesRefuseBeforeAnyMachineIsTouched()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            {
+                Assert.Equal(R.upgradeFilePathEmpty, rig.Start(""));
+                Assert.Equal(R.upgradeFileNotExist, rig.Start("/nonexistent/4S_4.21.00_B_20240401_00.zip"));
+
+                Refused(rig, Rig.Package("4S_4.21.00_B_20240401_00", checkv: "4S_4.21.00_B_20240401_02"), R.donotRenameUpgradeFileName);
+                Refused(rig, Rig.Package("4S_4.21.00_B_20240401_01"), R.CompatibleError);
+
+                rig.Parent.Answer = false;
+                Refused(rig, Rig.Package("4S_4.19.00_B_20240101_00"), R.zwjVerBackTip);
+            }
+        }
+
+        private static void Refused(Rig rig, string package, string message)
+        {
+            Assert.Null(rig.Start(package));
+            Ui.Until(() => rig.Parent.Messages.Contains(message));
+            Assert.Equal(UpdateZwjStatus.type.Undefine, rig.Row(3).UpgradeStatus);
+            Assert.False(rig.Upgrade.IsRunningUpdate);
+        }
+
+        // A machine that uploaded DF data within the last minute is not upgraded (seen by StartThread's polling).
+        [Fact]
+        public void RecentDfUploadRefusesTheUpgrade()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 5))
+            {
+                rig.Upgrade.StartThread();
+                Ui.Until(() => rig.Upgrade.DicLastRecDf.Count > 0);
+                Assert.Equal(string.Format(Common.Resource.Resource1.dfUploading, 5), rig.Start(Rig.Package("4S_4.21.00_B_20240401_00")));
+            }
+        }
+    }
+}
