@@ -70,6 +70,12 @@ namespace Tests
                     var img = image ?? Image(version, "firmware " + version);
                     s.Write(img, 0, img.Length);
                 }
+                using (var s = zip.CreateEntry("release/cross_update/u-boot.bin").Open())
+                {
+                    var boot = new byte[2048];
+                    foreach (int i in new[] { 3, 7, 11, 15, 19, 27 }) boot[i] = 0xEA; // ARM vector table
+                    s.Write(boot, 0, boot.Length);
+                }
             }
             return path;
         }

@@ -101,5 +101,38 @@ namespace Tests
                 Assert.Equal(string.Format(Common.Resource.Resource1.dfUploading, 5), rig.Start(Rig.Package("4S_4.21.00_B_20240401_00")));
             }
         }
+    
+        // Job 3, cross-generation: 2X to 4X (restart as the new type, flash archive pushed, second restart, re-map).
+        [Fact]
+        public void DirectUpgradeOf2XTo4XRemapsTheNewDevice()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
+            {
+                Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));
+                rig.WaitDone();
+                Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(6).UpgradeStatus);
+                var newDev = rig.Client.LookForDev(DevType.type.BTS8510, 6);
+                Assert.True(newDev.IsOnline);
+                Assert.Equal("4S_4.04.00.08_B_20240401_00", newDev.ZwjVer);
+                string uid = "dev_uid = " + ValueValidate.MakeDevUid((byte)DevType.type.BTS8510, 6);
+                Assert.Equal(2, StandIn.Server.Table("127.0.0.1", "bts612_chlmap").Select(uid).Length);
+                Assert.Single(StandIn.Server.Table("127.0.0.1", "thermostat_map").Select(uid));
+                Assert.Equal(2, StandIn.Server.Table("127.0.0.1", "multichl").Select(uid).Length);
+            }
+        }
+
+        // A map step without answer is sent again after its timeout (the stand-in answers only the second).
+        [Fact]
+        public void UnansweredMapIsSentAgain()
+        {
+            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
+            {
+                rig.Server.DropMaps = 1;
+                Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));
+                Ui.Until(() => rig.Upgrade.IsUpdateFinished, 60000);
+                Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(6).UpgradeStatus);
+                Assert.Equal(2, rig.Server.MapsReceived);
+            }
+        }
     }
 }

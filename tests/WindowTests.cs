@@ -47,7 +47,7 @@ namespace Tests
         {
             Assert.Equal(new[] { 1, 2 }, Rows.Select(r => (int)r.DevId));
             Assert.Equal("127.0.0.12", Row(2).DevIP);
-            Assert.Equal("4S_2.15.00_B_20230101_00", Row(2).OldVerStr);
+            Assert.Equal("4S_2.15.09.00_B_20230101_00", Row(2).OldVerStr);
             Assert.Equal("6B2D1FAC8E3F5D72B1C4E5F607182930", Row(2).GUID);
             Assert.Equal("Connect", Ui.Do(() => Ui.Field<Label>(_form, "lblSvrStatus").Text));
 

@@ -113,12 +113,14 @@ namespace Common
             return new AdapterMap { Signals = rows.Select(r => Convert.ToString(r["signal"])).ToList() };
         }
 
-        public static List<AdapterMapItem> GetChlAdapterMapFromSql(string svrIP, List<string> guids)
+        // The adapter maps of the channels the conditions select, one item per channel with its signals.
+        public static List<AdapterMapItem> GetChlAdapterMapFromSql(string svrIP, List<string> conditions)
         {
-            return StandIn.Server.Table(svrIP, "adapter_map").Rows.Cast<DataRow>()
-                .Where(r => guids.Contains(Convert.ToString(r["guid"])))
-                .GroupBy(r => Convert.ToString(r["guid"]))
-                .Select(g => new AdapterMapItem { Guid = g.Key, ListSignalItem = g.Select(r => (object)Convert.ToString(r["signal"])).ToList() })
+            var table = StandIn.Server.Table(svrIP, "adapter_map");
+            if (!table.Columns.Contains("dev_uid")) return new List<AdapterMapItem>();
+            return conditions.SelectMany(c => table.Select(c))
+                .GroupBy(r => string.Format("{0}-{1}-{2}", r["dev_uid"], r["unit_id"], r["chl_id"]))
+                .Select(g => new AdapterMapItem { Guid = Convert.ToString(g.First()["guid"]), ListSignalItem = g.Select(r => (object)Convert.ToString(r["signal"])).ToList() })
                 .ToList();
         }
 
@@ -137,15 +139,15 @@ namespace Common
             return new CurveRealBase();
         }
 
-        // The server re-keys the bus-index and external adapter maps of a device to its new type.
-        public static void ZwjUpgradeMoveBusIndexMap(string svrIP, DevType.type oldType, DevType.type newType, int devID)
+        // The server gives the device's new type the bus-index and external adapter maps of its old type.
+        public static void ZwjUpgradeMoveBusIndexMap(string svrIP, DevType.type newType, DevType.type oldType, int devID)
         {
-            StandIn.Server.Find(svrIP)?.MoveDevUid("bus_index_map", oldType, newType, devID);
+            StandIn.Server.Find(svrIP)?.CopyDevUid("bus_index_map", oldType, newType, devID);
         }
 
-        public static void ZwjUpgradeMoveExternalAdapterMapMap(string svrIP, DevType.type oldType, DevType.type newType, int devID)
+        public static void ZwjUpgradeMoveExternalAdapterMapMap(string svrIP, DevType.type newType, DevType.type oldType, int devID)
         {
-            StandIn.Server.Find(svrIP)?.MoveDevUid("adapter_map", oldType, newType, devID);
+            StandIn.Server.Find(svrIP)?.CopyDevUid("adapter_map", oldType, newType, devID);
         }
     }
 

@@ -159,7 +159,7 @@ namespace Common
         public int FloorID { get; set; }
         public OtherDev.type OtherDevType { get; set; }
         public TempBoxMap.Action Action { get; set; }
-        public string Key { get { return string.Format("{0}-{1}-{2}", OtherDevType, ThermostatID, FloorID); } }
+        public string Key { get { return string.Format("{0}-{1}", ThermostatID, FloorID); } }
     }
 
     public class TempBoxMapTeam
@@ -167,7 +167,7 @@ namespace Common
         public OtherDev.type OtherDevType { get; set; }
         public TempBoxMap.Action Action { get; set; }
         public List<TempBoxMapItem> ListMap { get; } = new List<TempBoxMapItem>();
-        public string Key { get { return string.Format("{0}-{1}", OtherDevType, Action); } }
+        public string Key { get { return string.Format("{0}-{1}", Action, OtherDevType); } }
     }
 
     public class AdapterMapItem

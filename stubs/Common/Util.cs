@@ -62,9 +62,10 @@ namespace Common
 
         public void Reset() { _crc = 0xFFFFFFFF; }
 
-        public void CalcCrc32(byte[] buf, int len)
+        // Adds the bytes of buf from index start on.
+        public void CalcCrc32(byte[] buf, int start)
         {
-            for (int i = 0; i < len; i++) _crc = Table[(_crc ^ buf[i]) & 0xFF] ^ (_crc >> 8);
+            for (int i = start; i < buf.Length; i++) _crc = Table[(_crc ^ buf[i]) & 0xFF] ^ (_crc >> 8);
         }
 
         public uint Get() { return _crc ^ 0xFFFFFFFF; }

@@ -17,6 +17,8 @@ namespace StandIn
 
         // device ID -> version -> file name -> bytes
         public Dictionary<ushort, Dictionary<string, Dictionary<string, byte[]>>> Backups { get; } = new Dictionary<ushort, Dictionary<string, Dictionary<string, byte[]>>>();
+        // device ID -> the version whose backup is handed out (the last one made, or the one set by recovery)
+        public Dictionary<ushort, string> CurrentBackup { get; } = new Dictionary<ushort, string>();
 
         public void AttachBackup(UpgradeZwjClient client)
         {
@@ -26,10 +28,10 @@ namespace StandIn
             System.Threading.Tasks.Task.Delay(20).ContinueWith(t => Post(client, new NetEvent { MsgType = NetEvent.type.OnLine }));
         }
 
-        private Dictionary<string, byte[]> BackupOf(Machine m, string version)
+        private Dictionary<string, byte[]> BackupOf(ushort devID, string version)
         {
             Dictionary<string, Dictionary<string, byte[]>> byVersion;
-            if (!Backups.TryGetValue(m.Device.DevID, out byVersion)) Backups[m.Device.DevID] = byVersion = new Dictionary<string, Dictionary<string, byte[]>>();
+            if (!Backups.TryGetValue(devID, out byVersion)) Backups[devID] = byVersion = new Dictionary<string, Dictionary<string, byte[]>>();
             Dictionary<string, byte[]> files;
             if (!byVersion.TryGetValue(version, out files)) byVersion[version] = files = new Dictionary<string, byte[]>();
             return files;
@@ -38,7 +40,7 @@ namespace StandIn
         private static uint Crc(byte[] data)
         {
             var crc = new Crc32();
-            crc.CalcCrc32(data, data.Length);
+            crc.CalcCrc32(data, 0);
             return crc.Get();
         }
 
@@ -46,15 +48,15 @@ namespace StandIn
         {
             var p = (Packet)packet;
             Machine m = FindMachine((DevType.type)p.DevType, p.DevID);
-            PacketResp resp = Answer(m, packet);
+            // Packets up to 133 and 141 go on to the machine, the others are the server's own.
+            bool toMachine = p.Cmd <= 133 || p.Cmd == 141;
+            PacketResp resp = toMachine && (m == null || !m.Device.IsOnline) ? new PacketResp { Result = 1 } : Answer(m, packet);
             resp.Cmd = p.Cmd;
-            if (m == null || !m.Device.IsOnline) resp.Result = 1;
             Post(from, new NetEvent { MsgType = NetEvent.type.Resp, Msg1 = resp, DevType = p.DevType, DevID = p.DevID });
         }
 
         private PacketResp Answer(Machine m, object packet)
         {
-            if (m == null) return new PacketResp();
             if (packet is PacketSetDevInfo)
             {
                 return new PacketSetDevInfoResp { MaxTestID = m.Channels.Select(c => c.TestID).DefaultIfEmpty(0u).Max() };
@@ -90,7 +92,8 @@ namespace StandIn
                     r.Result = 2;
                     return r;
                 }
-                var store = BackupOf(m, m.Device.ZwjVer);
+                var store = BackupOf(m.Device.DevID, m.Device.ZwjVer);
+                CurrentBackup[m.Device.DevID] = m.Device.ZwjVer;
                 if (get.DataType == CmdDefine.DATA_TYPE.DATA_TYPE_第一部分)
                 {
                     int n = (int)Math.Min(ChunkSize, Math.Max(0, data.Length - (int)get.Offset));
@@ -107,6 +110,22 @@ namespace StandIn
                     byte[] stored;
                     r.Result = (byte)(store.TryGetValue(name, out stored) && Crc(stored) == Crc(data) ? 0 : 3);
                 }
+                return r;
+            }
+            var svr = packet as PacketGetSvrBackupFile;
+            if (svr != null)
+            {
+                // The server sends a file of the current backup: data parts, then its CRC.
+                string version;
+                byte[] stored = null;
+                CurrentBackup.TryGetValue(svr.DevID, out version);
+                if (version != null) BackupOf(svr.DevID, version).TryGetValue(StrChg.ByteToStr(svr.FileName, true), out stored);
+                var r = new PacketGetSvrBackupFileResp { DataType = svr.DataType, Offset = svr.Offset };
+                if (stored == null) r.Result = 2;
+                else if (svr.DataType == CmdDefine.DATA_TYPE.DATA_TYPE_第一部分)
+                    r.FileData = stored.Skip((int)svr.Offset).Take(ChunkSize).ToArray();
+                else
+                    r.FileData = BitConverter.GetBytes(Crc(stored));
                 return r;
             }
             return new PacketResp { Result = 1 };

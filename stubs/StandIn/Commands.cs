@@ -67,7 +67,10 @@ namespace StandIn
                     return;
             }
             handled = false;
+            OnMapCommand(cmd, args, ref handled);
         }
+
+        partial void OnMapCommand(string cmd, object[] args, ref bool handled);
 
         // evtSetTftp answer, then what the machine does with the PC's TFTP folder or its own TFTP port.
         private void SetTftp(Machine m, FtpUpgradeType.UpgradeType type, string dir)
@@ -87,17 +90,30 @@ namespace StandIn
                     lock (m.Received) m.Received.TryGetValue("update.img", out img);
                     Install(m, img, img == null ? null : Machine.Version(img));
                     break;
+                case FtpUpgradeType.UpgradeType.UpgradeZWJ:
+                    // The flash archive received over TFTP replaces the machine's flash files.
+                    byte[] flash;
+                    lock (m.Received) m.Received.TryGetValue(m.ArchiveName, out flash);
+                    if (flash == null || !m.RestoreFlash(flash))
+                    {
+                        Progress(m, 203);
+                        break;
+                    }
+                    Restart(m, m.Device.ZwjVer, m.Device.DevType);
+                    break;
                 case FtpUpgradeType.UpgradeType.ZWJ:
                 case FtpUpgradeType.UpgradeType.zwjFolder:
                     if (m.IsPlusFamily) break;
-                    // A 2X machine fetches the package the PC's TFTP folder holds.
+                    // A 1X or 2X machine fetches the package the PC's TFTP folder holds; a 1X machine installs it
+                    // only after its new boot loader came (UpdateZwj).
                     string checkv = Path.Combine(folder, "release/checkv.img"), update = Path.Combine(folder, "release/update/update.img");
                     if (!File.Exists(checkv) || !File.Exists(update))
                     {
                         Progress(m, 202);
                         break;
                     }
-                    Install(m, File.ReadAllBytes(update), File.ReadLines(checkv).First().Trim());
+                    m.Pending = Tuple.Create(File.ReadAllBytes(update), File.ReadLines(checkv).First().Trim());
+                    if (!m.Is1X) Install(m, m.Pending.Item1, m.Pending.Item2);
                     break;
             }
         }
@@ -141,6 +157,11 @@ namespace StandIn
                 Post(null, ev);
                 if (!ok) return;
             }
+            if (m.Pending != null)
+            {
+                Install(m, m.Pending.Item1, m.Pending.Item2);
+                return;
+            }
             int pos = 512;
             uint binVer = EncodeDecodeBase.DecodeUInt32(buf.ToList(), ref pos, false);
             Restart(m, string.Format("4S_1.{0:D2}.00", binVer), m.TypeOf("4S_1", binVer));
@@ -165,6 +186,7 @@ namespace StandIn
             if (newType != m.Device.DevType)
             {
                 now = new Machine { IP = m.IP, Serial = m.Serial, Remark = m.Remark, FlashDir = m.FlashDir, LastDf = m.LastDf };
+                now.BackupVersions.AddRange(m.BackupVersions);
                 now.Device.DevType = newType;
                 now.Device.DevID = m.Device.DevID;
                 now.Device.ZwjGuid = m.Device.ZwjGuid;
@@ -178,6 +200,7 @@ namespace StandIn
                 lock (Machines) Machines.Add(now);
             }
             now.Device.ZwjVer = version;
+            now.Pending = null;
             now.ReportDevInfo();
             now.Device.IsOnline = true;
             var on = Event(NetEvent.type.evtSetDevType, now);

@@ -44,6 +44,20 @@ namespace StandIn
             }
         }
 
+        // The machine works on a copy of its flash folder (the devices file's folder stays as it is).
+        private static string WorkingCopy(string dir)
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "StandIn", Guid.NewGuid().ToString("N"));
+            foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(copy, f.Substring(dir.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(f, target);
+            }
+            Directory.CreateDirectory(copy);
+            return copy;
+        }
+
         private static string Get(Dictionary<string, string> keys, string key, string def = "")
         {
             string v;
@@ -88,7 +102,7 @@ namespace StandIn
             m.Device.IsOnline = Get(keys, "online", "1") == "1";
             string lastDf = Get(keys, "lastdf");
             if (lastDf != "") m.LastDf = DateTime.Now.AddSeconds(double.Parse(lastDf));
-            if (Get(keys, "flash") != "") m.FlashDir = Path.Combine(BaseDir, Get(keys, "flash"));
+            if (Get(keys, "flash") != "") m.FlashDir = WorkingCopy(Path.Combine(BaseDir, Get(keys, "flash")));
             m.BackupVersions.AddRange(Get(keys, "backups").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => v.Trim()));
             var running = Get(keys, "running").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
             int count = int.Parse(Get(keys, "channels", "0"));
@@ -124,21 +138,19 @@ namespace StandIn
 
         private void LoadTable(string name, string columns, List<string> rows)
         {
-            var t = Table(IP, name);
             var cols = columns.Split(',').Select(c => c.Trim()).ToList();
-            foreach (var c in cols.Where(c => !t.Columns.Contains(c)))
-                t.Columns.Add(c, c == "dev_uid" || c.EndsWith("_id") ? typeof(long) : typeof(string));
             foreach (var row in rows)
             {
-                var r = t.NewRow();
                 var vals = row.Split(',').Select(v => v.Trim()).ToList();
+                var record = new Dictionary<string, object>();
                 for (int i = 0; i < cols.Count; i++)
                 {
-                    string v = vals[i];
-                    var dev = v.Split(':');
-                    r[cols[i]] = dev.Length == 2 && Enum.IsDefined(typeof(DevType.type), dev[0]) ? (object)ValueValidate.MakeDevUid((byte)ParseType(dev[0]), int.Parse(dev[1])) : v;
+                    var dev = vals[i].Split(':');
+                    long n;
+                    record[cols[i]] = dev.Length == 2 && Enum.IsDefined(typeof(DevType.type), dev[0]) ? ValueValidate.MakeDevUid((byte)ParseType(dev[0]), int.Parse(dev[1]))
+                        : long.TryParse(vals[i], out n) ? (object)n : vals[i];
                 }
-                t.Rows.Add(r);
+                Insert(name, record);
             }
         }
     }

@@ -28,14 +28,53 @@ namespace StandIn
         public Dictionary<string, byte[]> Received { get; } = new Dictionary<string, byte[]>();
         private TftpReceiver _tftp;
 
-        public string Key { get { return Device.DevID.ToString(); } }
+        // A package fetched from the PC, waiting for the boot loader (1X to 2X): image and version.
+        public Tuple<byte[], string> Pending { get; set; }
+        private byte[] _archive;
 
-        // The flash files, by path relative to the flash folder ('/' separated).
+        public bool Is1X { get { return Device.ZwjVer == "" || Device.ZwjVer.StartsWith("4S_1"); } }
+
+        public string ArchiveName { get { return string.Format("flash_{0}.tar.bz2", Device.DevID); } }
+
+        // The files the machine backs up: a 1X machine its flash files (paths relative to the flash folder,
+        // '/' separated); later machines one archive flash_<id>.tar.bz2 of the flash folder.
         public Dictionary<string, byte[]> FlashFiles()
         {
             if (FlashDir == null || !Directory.Exists(FlashDir)) return new Dictionary<string, byte[]>();
+            if (!Is1X)
+            {
+                if (_archive == null) _archive = Tar("-cjf", "-", ".");
+                return new Dictionary<string, byte[]> { { ArchiveName, _archive } };
+            }
             return Directory.GetFiles(FlashDir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
                 .ToDictionary(f => f.Substring(FlashDir.Length + 1).Replace('\\', '/'), File.ReadAllBytes);
+        }
+
+        // Unpacks a flash archive over the flash folder; false when it is not one.
+        public bool RestoreFlash(byte[] archive)
+        {
+            string tmp = Path.GetTempFileName();
+            File.WriteAllBytes(tmp, archive);
+            try { return Tar("-xjf", tmp) != null; }
+            finally
+            {
+                File.Delete(tmp);
+                _archive = null;
+            }
+        }
+
+        // Runs tar in the flash folder; its output, or null when it failed.
+        private byte[] Tar(params string[] args)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("tar", string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                { WorkingDirectory = FlashDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                var output = new MemoryStream();
+                p.StandardOutput.BaseStream.CopyTo(output);
+                p.WaitForExit();
+                return p.ExitCode == 0 ? output.ToArray() : null;
+            }
         }
 
         public static string Version(byte[] image)
@@ -78,7 +117,7 @@ namespace StandIn
             }
         }
 
-        public bool IsPlusFamily { get { return Device.DevType >= DevType.type.BTS8510; } }
+        public bool IsPlusFamily { get { return Device.DevType >= DevType.type.BTS8510 && Device.DevType < DevType.type.CLOUD; } }
 
         public void OpenTftp()
         {

@@ -113,15 +113,6 @@ namespace StandIn
             return 0;
         }
 
-        // Re-keys rows of a table from the device's old type to its new type.
-        public void MoveDevUid(string table, DevType.type oldType, DevType.type newType, int devID)
-        {
-            var t = Table(IP, table);
-            if (!t.Columns.Contains("dev_uid")) return;
-            foreach (DataRow r in t.Select("dev_uid = " + ValueValidate.MakeDevUid((byte)oldType, devID)))
-                r["dev_uid"] = ValueValidate.MakeDevUid((byte)newType, devID);
-        }
-
         public void Dispose()
         {
             Server s;
