@@ -117,7 +117,6 @@ namespace Common
         public static List<AdapterMapItem> GetChlAdapterMapFromSql(string svrIP, List<string> conditions)
         {
             var table = StandIn.Server.Table(svrIP, "adapter_map");
-            if (!table.Columns.Contains("dev_uid")) return new List<AdapterMapItem>();
             return conditions.SelectMany(c => table.Select(c))
                 .GroupBy(r => string.Format("{0}-{1}-{2}", r["dev_uid"], r["unit_id"], r["chl_id"]))
                 .Select(g => new AdapterMapItem { Guid = Convert.ToString(g.First()["guid"]), ListSignalItem = g.Select(r => (object)Convert.ToString(r["signal"])).ToList() })

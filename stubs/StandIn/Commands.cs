@@ -29,15 +29,16 @@ namespace StandIn
             }
             switch (cmd)
             {
+                // The server answers the IP and version from its record of the device.
                 case "GetZwjIP":
-                    if (m == null || !m.Device.IsOnline) return;
+                    if (m == null) return;
                     var ev = Event(NetEvent.type.evtMsgRespGetZwjIP, m);
                     ev.Msg1 = BitConverter.ToUInt32(System.Net.IPAddress.Parse(m.IP).GetAddressBytes(), 0);
                     ev.Msg2 = args[2];
                     Post(from, ev);
                     return;
                 case "GetZwjVer":
-                    if (m == null || !m.Device.IsOnline) return;
+                    if (m == null) return;
                     ev = Event(NetEvent.type.evtMsgRespGetZwjVer, m);
                     ev.Msg1 = StrChg.StrToByte(m.Device.ZwjVer);
                     ev.Msg2 = args[2];

@@ -17,16 +17,34 @@ namespace StandIn
 
         private static uint Uid(DevType.type type, int devID) { return ValueValidate.MakeDevUid((byte)type, devID); }
 
-        // Adds a row, with columns made for new names (whole numbers as long).
+        // The server's tables: whole-number columns, then text columns.
+        private static readonly string[][] Schema =
+        {
+            new[] { "bts612_chlmap", "dev_uid unit_id chl_map_id aux_chl_map_id real_chl_id", "" },
+            new[] { "thermostat_map", "dev_uid thermostat_type thermostat_id floor_id unit_id chl_id", "" },
+            new[] { "multichl", "dev_uid unit_id chl_id", "insert_time" },
+            new[] { "adapter_map", "dev_uid unit_id chl_id", "guid signal" },
+            new[] { "bus_index_map", "dev_uid unit_id chl_id bus_index", "" },
+            new[] { "test", "dev_uid unit_id chl_id test_id", "start_time ndc_path barcode move_from adapter_xml adapter_map_xml" },
+        };
+
+        private void CreateTables()
+        {
+            foreach (var t in Schema)
+            {
+                var table = Db.Tables.Add(t[0]);
+                foreach (var c in t[1].Split(' ')) table.Columns.Add(c, typeof(long));
+                foreach (var c in t[2].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) table.Columns.Add(c, typeof(string)).DefaultValue = "";
+            }
+        }
+
         public void Insert(string table, Dictionary<string, object> values)
         {
             var t = Table(IP, table);
             lock (Db)
             {
-                foreach (var kv in values.Where(kv => !t.Columns.Contains(kv.Key)))
-                    t.Columns.Add(kv.Key, kv.Value is string ? typeof(string) : typeof(long));
                 var r = t.NewRow();
-                foreach (var kv in values) r[kv.Key] = kv.Value is string ? kv.Value : (object)Convert.ToInt64(kv.Value);
+                foreach (var kv in values) r[kv.Key] = kv.Value;
                 t.Rows.Add(r);
             }
         }
@@ -34,7 +52,7 @@ namespace StandIn
         private DataRow[] Rows(string table, string filter)
         {
             var t = Table(IP, table);
-            lock (Db) return t.Columns.Contains("dev_uid") ? t.Select(filter) : new DataRow[0];
+            lock (Db) return t.Select(filter);
         }
 
         private void Delete(IEnumerable<DataRow> rows)

@@ -28,6 +28,7 @@ namespace StandIn
         public Server(string ip)
         {
             IP = ip;
+            CreateTables();
             new Thread(() => { foreach (var a in _queue.GetConsumingEnumerable()) a(); }) { IsBackground = true, Name = "StandIn.Server" }.Start();
             _running[ip] = this;
         }
@@ -42,7 +43,7 @@ namespace StandIn
         {
             var s = Find(ip);
             if (s == null) throw new InvalidOperationException("no server at " + ip);
-            lock (s.Db) return s.Db.Tables.Contains(name) ? s.Db.Tables[name] : s.Db.Tables.Add(name);
+            lock (s.Db) return s.Db.Tables[name];
         }
 
         public IEnumerable<Device> Devices() { lock (Machines) return Machines.Select(m => m.Device).ToList(); }
