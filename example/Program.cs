@@ -19,8 +19,12 @@ static class Program
 
         var devType = (DevType.type)Enum.Parse(typeof(DevType.type), args[1]);
         var ids = args[2].Split(',').Select(ushort.Parse).ToList();
-        var form = new ZwjUpdateAll(client, devType, ids);
-        form.Upgrade.SvrIP = svrIP;
-        Application.Run(form);
+        // The client opens the window again whenever the user asks (e.g. recovery after a backup).
+        do
+        {
+            var form = new ZwjUpdateAll(client, devType, ids);
+            form.Upgrade.SvrIP = svrIP;
+            Application.Run(form);
+        } while (MessageBox.Show("Open the upgrade window again?", "Example", MessageBoxButtons.YesNo) == DialogResult.Yes);
     }
 }

@@ -44,7 +44,7 @@ namespace Tests
                 rig.WaitDone();
                 Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(4).UpgradeStatus);
                 Ui.Until(() => rig.Row(4).NewVerStr == "4S_1.06.00");
-                Assert.Equal(2, rig.Server.Backups[4]["4S_1.05.00"].Count);
+                Assert.Equal(2, rig.Server.Backups[4][rig.Server.CurrentBackup[4]].Files.Count);
             }
         }
 

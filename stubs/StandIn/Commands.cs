@@ -105,6 +105,14 @@ namespace StandIn
                 case FtpUpgradeType.UpgradeType.ZWJ:
                 case FtpUpgradeType.UpgradeType.zwjFolder:
                     if (m.IsPlusFamily) break;
+                    // A 2X machine being recovered fetches its own files from the PC's TFTP folder (<dir>/<id>/).
+                    string own = Path.Combine(folder, m.Device.DevID.ToString(), m.ArchiveName);
+                    if (File.Exists(own))
+                    {
+                        if (m.RestoreFlash(File.ReadAllBytes(own))) Restart(m, m.Device.ZwjVer, m.Device.DevType);
+                        else Progress(m, 203);
+                        break;
+                    }
                     // A 1X or 2X machine fetches the package the PC's TFTP folder holds; a 1X machine installs it
                     // only after its new boot loader came (UpdateZwj).
                     string checkv = Path.Combine(folder, "release/checkv.img"), update = Path.Combine(folder, "release/update/update.img");
@@ -187,7 +195,6 @@ namespace StandIn
             if (newType != m.Device.DevType)
             {
                 now = new Machine { IP = m.IP, Serial = m.Serial, Remark = m.Remark, FlashDir = m.FlashDir, LastDf = m.LastDf };
-                now.BackupVersions.AddRange(m.BackupVersions);
                 now.Device.DevType = newType;
                 now.Device.DevID = m.Device.DevID;
                 now.Device.ZwjGuid = m.Device.ZwjGuid;

@@ -103,7 +103,6 @@ namespace StandIn
             string lastDf = Get(keys, "lastdf");
             if (lastDf != "") m.LastDf = DateTime.Now.AddSeconds(double.Parse(lastDf));
             if (Get(keys, "flash") != "") m.FlashDir = WorkingCopy(Path.Combine(BaseDir, Get(keys, "flash")));
-            m.BackupVersions.AddRange(Get(keys, "backups").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => v.Trim()));
             var running = Get(keys, "running").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
             int count = int.Parse(Get(keys, "channels", "0"));
             for (int i = 1; i <= count; i++)
@@ -115,6 +114,8 @@ namespace StandIn
             }
             m.ReportDevInfo();
             lock (Machines) Machines.Add(m);
+            // Backups the server already holds: copies of the machine's present files under the names given.
+            foreach (var name in Get(keys, "backups").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) AddBackup(m, name.Trim());
         }
 
         // Channel keys: work (WorkType), range, volt, paral, real, testid, aux ("Temp:1, Volt:2" = aux type and channel).

@@ -23,7 +23,6 @@ namespace StandIn
         public string Remark { get; set; } = string.Empty;
         public DateTime LastDf { get; set; } = DateTime.MinValue;
         public string FlashDir { get; set; }
-        public List<string> BackupVersions { get; } = new List<string>();
         // Files received over TFTP, by name.
         public Dictionary<string, byte[]> Received { get; } = new Dictionary<string, byte[]>();
         private TftpReceiver _tftp;
@@ -36,8 +35,8 @@ namespace StandIn
 
         public string ArchiveName { get { return string.Format("flash_{0}.tar.bz2", Device.DevID); } }
 
-        // The files the machine backs up: a 1X machine its flash files (paths relative to the flash folder,
-        // '/' separated); later machines one archive flash_<id>.tar.bz2 of the flash folder.
+        // The files the machine backs up: a 1X machine its flash files ("/flash/<path in the flash folder>");
+        // later machines one archive flash_<id>.tar.bz2 of the flash folder.
         public Dictionary<string, byte[]> FlashFiles()
         {
             if (FlashDir == null || !Directory.Exists(FlashDir)) return new Dictionary<string, byte[]>();
@@ -47,7 +46,7 @@ namespace StandIn
                 return new Dictionary<string, byte[]> { { ArchiveName, _archive } };
             }
             return Directory.GetFiles(FlashDir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
-                .ToDictionary(f => f.Substring(FlashDir.Length + 1).Replace('\\', '/'), File.ReadAllBytes);
+                .ToDictionary(f => "/flash/" + f.Substring(FlashDir.Length + 1).Replace('\\', '/'), File.ReadAllBytes);
         }
 
         // Unpacks a flash archive over the flash folder; false when it is not one.
