@@ -1,5 +1,5 @@
 // The host's part: start the stand-in server from a devices file, connect, open the upgrade window.
-// Example.exe <devices file> <device type> <device IDs, comma separated>
+// Example.exe <devices file> <device type> <device IDs, comma separated> [Smooth8X <8X device type>]
 using System;
 using System.Configuration;
 using System.Linq;
@@ -24,6 +24,11 @@ static class Program
         {
             var form = new ZwjUpdateAll(client, devType, ids);
             form.Upgrade.SvrIP = svrIP;
+            if (args.Length > 4 && args[3] == "Smooth8X")
+            {
+                form.Upgrade.Typee = ZwjUpgrade.Type.Smooth8X;
+                form.NewDevType = (DevType.type)Enum.Parse(typeof(DevType.type), args[4]);
+            }
             Application.Run(form);
         } while (MessageBox.Show("Open the upgrade window again?", "Example", MessageBoxButtons.YesNo) == DialogResult.Yes);
     }

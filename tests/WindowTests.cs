@@ -59,8 +59,9 @@ namespace Tests
             Assert.Equal(UpdateZwjStatus.type.Undefine, Row(2).UpgradeStatus);
 
             Click("StripMenuItemShowAllDev");
-            Assert.Equal(3, Rows.Count);
-            Assert.False(Row(3).IsChecked);
+            var added = Rows.Where(r => r.OldDevType != DevType.type.BTS8500).ToList();
+            Assert.Equal(new[] { "BTS8510", "BTS8550" }, added.Select(r => r.OldDevType.ToString()).ToArray());
+            Assert.All(added, r => Assert.False(r.IsChecked));
             Assert.True(Row(1).IsChecked);
         }
 

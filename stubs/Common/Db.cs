@@ -128,9 +128,14 @@ namespace Common
             return new List<SqlStep>();
         }
 
+        // The steps of the channel's test (testID 0: its latest test), as many as the test row names.
         public static Step GetStepChlInfo(string svrIP, byte devType, ushort devID, int unitID, int chlID, int testID, int index)
         {
-            return new Step();
+            var rows = StandIn.Server.Table(svrIP, "test").Select(string.Format("dev_uid = {0} and unit_id = {1} and chl_id = {2}{3}",
+                ValueValidate.MakeDevUid(devType, devID), unitID, chlID, testID > 0 ? " and test_id = " + testID : ""), "test_id desc");
+            var step = new Step();
+            for (long i = 0; rows.Length > 0 && i < Convert.ToInt64(rows[0]["steps"]); i++) step.ListStep.Add(new StepItem());
+            return step;
         }
 
         public static CurveRealBase GetCurveDataLogInfo(string svrIP, DevType.type devType, ushort devID, int unitID, int chlID, uint testID)

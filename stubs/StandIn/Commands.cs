@@ -200,7 +200,8 @@ namespace StandIn
                 now.Device.ZwjGuid = m.Device.ZwjGuid;
                 foreach (var c in m.Channels)
                 {
-                    var copy = new Channel { SvrIP = IP, DevType = newType, DevID = c.DevID, UnitID = c.UnitID, ChlID = c.ChlID, RealChlID = c.RealChlID,
+                    bool plus = DevType.IsPlus(newType);
+                    var copy = new Channel { SvrIP = IP, DevType = newType, DevID = c.DevID, UnitID = plus ? 0 : c.UnitID, ChlID = plus ? c.RealChlID + 1 : c.ChlID, RealChlID = c.RealChlID,
                         ChgCurrRange = c.ChgCurrRange, VoltRange = c.VoltRange, ChgParalRange = c.ChgParalRange, TestID = c.TestID };
                     copy.ListAuxChl.AddRange(c.ListAuxChl);
                     now.Channels.Add(copy);

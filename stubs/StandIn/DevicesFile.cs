@@ -44,11 +44,11 @@ namespace StandIn
             }
         }
 
-        // The machine works on a copy of its flash folder (the devices file's folder stays as it is).
-        private static string WorkingCopy(string dir)
+        // The machine works on a copy of its flash folder, named flash_<id> (the devices file's folder stays as it is).
+        private static string WorkingCopy(string dir, ushort id)
         {
-            string copy = Path.Combine(Path.GetTempPath(), "StandIn", Guid.NewGuid().ToString("N"));
-            foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+            string copy = Path.Combine(Path.GetTempPath(), "StandIn", Guid.NewGuid().ToString("N"), "flash_" + id);
+            foreach (var f in dir != null ? Directory.GetFiles(dir, "*", SearchOption.AllDirectories) : new string[0])
             {
                 string target = Path.Combine(copy, f.Substring(dir.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -82,8 +82,12 @@ namespace StandIn
                         LoadMachine(ParseType(head[1]), ushort.Parse(head[2]), keys);
                         break;
                     case "channel":
-                        var chl = FindMachine(ParseType(head[1]), ushort.Parse(head[2])).Channels.First(c => c.UnitID == int.Parse(head[3]) && c.ChlID == int.Parse(head[4]));
+                        var owner = FindMachine(ParseType(head[1]), ushort.Parse(head[2]));
+                        var chl = owner.Channels.First(c => c.UnitID == int.Parse(head[3]) && c.ChlID == int.Parse(head[4]));
                         SetChannel(chl, keys);
+                        // es = testID:stepIndex[:badcrc] writes the channel's ES file into the machine's flash.
+                        var es = Get(keys, "es").Split(':');
+                        if (es.Length >= 2) owner.WriteEs(chl.RealChlID, uint.Parse(es[0]), uint.Parse(es[1]), es.Length > 2);
                         break;
                     case "table":
                         LoadTable(head[1], Get(keys, "columns"), sec.Item3);
@@ -102,12 +106,18 @@ namespace StandIn
             m.Device.IsOnline = Get(keys, "online", "1") == "1";
             string lastDf = Get(keys, "lastdf");
             if (lastDf != "") m.LastDf = DateTime.Now.AddSeconds(double.Parse(lastDf));
-            if (Get(keys, "flash") != "") m.FlashDir = WorkingCopy(Path.Combine(BaseDir, Get(keys, "flash")));
+            m.FlashDir = WorkingCopy(Get(keys, "flash") == "" ? null : Path.Combine(BaseDir, Get(keys, "flash")), id);
+            // xwj = 1:T_TEMP+T_VOLT, 2:T_TEMP (lower machines and their aux data types)
+            foreach (var x in Get(keys, "xwj").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var p = x.Split(':');
+                m.Xwj[uint.Parse(p[0])] = p[1].Split('+').Select(t => (BTSPLUS.TDataType)Enum.Parse(typeof(BTSPLUS.TDataType), t.Trim())).ToList();
+            }
             var running = Get(keys, "running").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
             int count = int.Parse(Get(keys, "channels", "0"));
             for (int i = 1; i <= count; i++)
             {
-                var chl = new Channel { SvrIP = IP, DevType = type, DevID = id, UnitID = 1, ChlID = i, RealChlID = i - 1,
+                var chl = new Channel { SvrIP = IP, DevType = type, DevID = id, UnitID = DevType.IsPlus(type) ? 0 : 1, ChlID = i, RealChlID = i - 1,
                     WorkTypee = running.Contains(i) ? WorkType.type.work : WorkType.type.close };
                 SetChannel(chl, keys);
                 m.Channels.Add(chl);
@@ -118,9 +128,14 @@ namespace StandIn
             foreach (var name in Get(keys, "backups").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) AddBackup(m, name.Trim());
         }
 
-        // Channel keys: work (WorkType), range, volt, paral, real, testid, aux ("Temp:1, Volt:2" = aux type and channel).
+        // Channel keys: work (WorkType), range, volt, paral, real, testid, online, auxonline, locked, caling,
+        // aux ("Temp:1, Volt:2" = aux type and channel).
         private static void SetChannel(Channel chl, Dictionary<string, string> keys)
         {
+            chl.IsOnline = Get(keys, "online", chl.IsOnline ? "1" : "0") == "1";
+            chl.IsAuxOnline = Get(keys, "auxonline", chl.IsAuxOnline ? "1" : "0") == "1";
+            chl.Locked = Get(keys, "locked", chl.Locked ? "1" : "0") == "1";
+            chl.IsCaling = Get(keys, "caling", chl.IsCaling ? "1" : "0") == "1";
             if (keys.ContainsKey("work")) chl.WorkTypee = (WorkType.type)Enum.Parse(typeof(WorkType.type), keys["work"]);
             chl.ChgCurrRange = float.Parse(Get(keys, "range", chl.ChgCurrRange.ToString()));
             chl.VoltRange = float.Parse(Get(keys, "volt", chl.VoltRange.ToString()));
@@ -149,6 +164,7 @@ namespace StandIn
                     var dev = vals[i].Split(':');
                     long n;
                     record[cols[i]] = dev.Length == 2 && Enum.IsDefined(typeof(DevType.type), dev[0]) ? ValueValidate.MakeDevUid((byte)ParseType(dev[0]), int.Parse(dev[1]))
+                        : cols[i] == "ndc_path" ? Path.Combine(BaseDir, vals[i])
                         : long.TryParse(vals[i], out n) ? (object)n : vals[i];
                 }
                 Insert(name, record);

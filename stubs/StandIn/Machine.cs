@@ -42,14 +42,14 @@ namespace StandIn
             if (FlashDir == null || !Directory.Exists(FlashDir)) return new Dictionary<string, byte[]>();
             if (!Is1X)
             {
-                if (_archive == null) _archive = Tar("-cjf", "-", ".");
+                if (_archive == null) _archive = Tar("-cjf", "-", Path.GetFileName(FlashDir));
                 return new Dictionary<string, byte[]> { { ArchiveName, _archive } };
             }
             return Directory.GetFiles(FlashDir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
                 .ToDictionary(f => "/flash/" + f.Substring(FlashDir.Length + 1).Replace('\\', '/'), File.ReadAllBytes);
         }
 
-        // Unpacks a flash archive over the flash folder; false when it is not one.
+        // Unpacks a flash archive (its top folder is the flash folder) over the flash folder; false when it is not one.
         public bool RestoreFlash(byte[] archive)
         {
             string tmp = Path.GetTempFileName();
@@ -62,11 +62,11 @@ namespace StandIn
             }
         }
 
-        // Runs tar in the flash folder; its output, or null when it failed.
+        // Runs tar beside the flash folder; its output, or null when it failed.
         private byte[] Tar(params string[] args)
         {
             var psi = new System.Diagnostics.ProcessStartInfo("tar", string.Join(" ", args.Select(a => "\"" + a + "\"")))
-                { WorkingDirectory = FlashDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                { WorkingDirectory = Path.GetDirectoryName(FlashDir), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = System.Diagnostics.Process.Start(psi))
             {
                 var output = new MemoryStream();
@@ -118,6 +118,7 @@ namespace StandIn
 
         public bool IsPlusFamily { get { return Device.DevType >= DevType.type.BTS8510 && Device.DevType < DevType.type.CLOUD; } }
 
+
         public void OpenTftp()
         {
             if (_tftp == null) _tftp = new TftpReceiver(this);
@@ -132,10 +133,45 @@ namespace StandIn
         // Device information that 4X-and-later machines report (serial number, lower machines).
         public void ReportDevInfo()
         {
-            Device.DevInfoPlus = IsPlusFamily ? new BTSPLUS.TRespGetDeviceInfo
+            if (!IsPlusFamily)
             {
-                DeviceInfo = new BTSPLUS.TDeviceInfo { SN = Google.ProtocolBuffers.ByteString.CopyFromUtf8(Serial) }
-            } : null;
+                Device.DevInfoPlus = null;
+                return;
+            }
+            var info = new BTSPLUS.TDeviceInfo { SN = Google.ProtocolBuffers.ByteString.CopyFromUtf8(Serial) };
+            foreach (var x in Xwj)
+            {
+                var xwj = new BTSPLUS.TXwjInfo { XwjNo = x.Key };
+                foreach (var t in x.Value) xwj.DataTypeList.Add(new BTSPLUS.TAuxDataInfo { DataType = t });
+                info.XwjInfoList.Add(xwj);
+            }
+            Device.DevInfoPlus = new BTSPLUS.TRespGetDeviceInfo { DeviceInfo = info };
+        }
+
+        // Lower machines (number -> the aux data types they measure), as 4X-and-later machines report them.
+        public Dictionary<uint, List<BTSPLUS.TDataType>> Xwj { get; } = new Dictionary<uint, List<BTSPLUS.TDataType>>();
+
+        // Writes the ES file of a running test (flash_N/ES/<realChlID>.8X): a 100-byte head ("Upgrade8xFile",
+        // version 1, test ID, step index, CRC, length, test GUID), the ES data and its CRC again.
+        public void WriteEs(int realChlID, uint testID, uint stepIndex, bool badCrc)
+        {
+            byte[] es = Encoding.ASCII.GetBytes(string.Format("ES {0}-{1} test {2} step {3}", Device.DevID, realChlID, testID, stepIndex));
+            var crc = new Crc32();
+            crc.CalcCrc32(es, 0);
+            var file = new MemoryStream();
+            var w = new BinaryWriter(file);
+            w.Write(Encoding.ASCII.GetBytes("Upgrade8xFile"));
+            w.Write((byte)1);
+            w.Write(testID);
+            w.Write(stepIndex);
+            w.Write(crc.Get());
+            w.Write((uint)es.Length);
+            w.Write(new byte[16 + 54]);
+            w.Write(es);
+            w.Write(badCrc ? ~crc.Get() : crc.Get());
+            Directory.CreateDirectory(Path.Combine(FlashDir, "ES"));
+            File.WriteAllBytes(Path.Combine(FlashDir, "ES", realChlID + ".8X"), file.ToArray());
+            _archive = null;
         }
 
         // A TFTP server for write requests on the machine's address, port 69.

@@ -20,12 +20,12 @@ namespace StandIn
         // The server's tables: whole-number columns, then text columns.
         private static readonly string[][] Schema =
         {
-            new[] { "bts612_chlmap", "dev_uid unit_id chl_map_id aux_chl_map_id real_chl_id", "" },
+            new[] { "bts612_chlmap", "dev_uid unit_id chl_map_id aux_chl_map_id real_chl_id chl_type", "" },
             new[] { "thermostat_map", "dev_uid thermostat_type thermostat_id floor_id unit_id chl_id", "" },
             new[] { "multichl", "dev_uid unit_id chl_id", "insert_time" },
             new[] { "adapter_map", "dev_uid unit_id chl_id", "guid signal" },
             new[] { "bus_index_map", "dev_uid unit_id chl_id bus_index", "" },
-            new[] { "test", "dev_uid unit_id chl_id test_id", "start_time ndc_path barcode move_from adapter_xml adapter_map_xml" },
+            new[] { "test", "dev_uid unit_id chl_id test_id steps", "start_time ndc_path barcode move_from adapter_xml adapter_map_xml" },
         };
 
         private void CreateTables()
@@ -33,7 +33,7 @@ namespace StandIn
             foreach (var t in Schema)
             {
                 var table = Db.Tables.Add(t[0]);
-                foreach (var c in t[1].Split(' ')) table.Columns.Add(c, typeof(long));
+                foreach (var c in t[1].Split(' ')) table.Columns.Add(c, typeof(long)).DefaultValue = 0L;
                 foreach (var c in t[2].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) table.Columns.Add(c, typeof(string)).DefaultValue = "";
             }
         }
@@ -130,6 +130,9 @@ namespace StandIn
                     Answer(NetEvent.type.evtGetDevTempMap, type, id, 0u, resp);
                     return;
                 }
+                case "SetMapPlus":
+                    Answer(NetEvent.type.evtSaveDevMapToSvr, (DevType.type)args[0], (ushort)args[1]);
+                    return;
                 case "AdapterMapPlus":
                     Answer(NetEvent.type.evtDigFormSaveMapToSvr, (DevType.type)args[0], (ushort)args[1]);
                     return;

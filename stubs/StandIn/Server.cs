@@ -108,12 +108,6 @@ namespace StandIn
             if (!handled) LogFile.LogErr("StandIn: no answer for " + cmd);
         }
 
-        public uint HisContinue(Client from, Channel chl, uint testID, Channel hisChl, uint hisTestID, byte[] es, Common.Ndc.NdcFile ndc, Step step,
-            uint seqID, bool bMove, bool bLast, uint runIndex, uint stepIndex, uint maxSeqID, StepStartXmlInfo info)
-        {
-            return 0;
-        }
-
         public void Dispose()
         {
             Server s;

@@ -378,7 +378,7 @@ namespace Upgrade
         {
             //先获得转换后的文件
             Dictionary<UInt32, string> dicRealChlESFile = new Dictionary<UInt32, string>();
-            DirectoryInfo diES = new DirectoryInfo(Path.Combine(row.ZwjFileDir, string.Format("8X\\flash_{0}\\ES", row.DevId)));
+            DirectoryInfo diES = new DirectoryInfo(Path.Combine(row.ZwjFileDir, "8X", string.Format("flash_{0}", row.DevId), "ES"));
             foreach (FileInfo fi in diES.GetFiles("*.8X"))
             {
                 UInt32 nID = 0;
