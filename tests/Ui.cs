@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -46,6 +47,16 @@ namespace Tests
             var w = Stopwatch.StartNew();
             while (!cond() && w.ElapsedMilliseconds < ms) Thread.Sleep(50);
             Assert.True(cond(), "condition not reached in time");
+        }
+
+        // Answers the message box that is open: presses the button, returns its text.
+        public static string AnswerMessageBox(string button)
+        {
+            Form box = null;
+            Until(() => (box = Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible))) != null);
+            string text = Field<string>(box, "msgbox_text");
+            box.Invoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick()));
+            return text;
         }
 
         public static string DevicesFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/devices.ini"); } }

@@ -541,6 +541,11 @@ namespace Upgrade
 
         public void OnReserveStart()//预约升级
         {
+            if (this.InvokeRequired)
+            {
+                BeginInvoke(new DelegateCheckFinish(OnReserveStart));
+                return;
+            }
             btnUpdate.Enabled = false;
             this.Hide();
 
