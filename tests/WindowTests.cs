@@ -98,5 +98,22 @@ namespace Tests
             Ui.Until(() => Ui.Do(() => !dlg.Visible));
             return Ui.Do(() => Ui.Field<TextBox>(_form, "txtZwjFile").Text);
         }
+
+        // Job 1: the window does not close while an upgrade runs.
+        [Fact]
+        public void WindowRefusesToCloseWhileUpgrading()
+        {
+            string pkg = Rig.Package("4S_2.16.00.00_B_20240101_00");
+            Ui.Do(() =>
+            {
+                Ui.Field<TextBox>(_form, "txtZwjFile").Text = pkg;
+                Ui.Field<Button>(_form, "btnUpdate").PerformClick();
+            });
+            Ui.AnswerMessageBox("Yes");
+            Ui.Until(() => Row(1).UpgradeStatus == UpdateZwjStatus.type.WaitRestart);
+            Ui.Post(() => _form.Close());
+            Assert.Equal(Common.Resource.Resource.canNotCloseBeforeFinish, Ui.AnswerMessageBox("OK"));
+            Assert.True(Ui.Do(() => _form.Visible));
+        }
     }
 }
