@@ -82,13 +82,19 @@ namespace UPGRADE_ZWJ
         public List<FileInfo> ListFileInfo = new List<FileInfo>();
     }
 
-    public class PacketGetZwjBackupFile : Packet
+    // A request for a part of a file (data, or its CRC).
+    public abstract class PacketFilePart : Packet
     {
         public CmdDefine.DATA_TYPE DataType;
         public byte[] Guid = new byte[0];
         public uint Offset;
         public uint FileLen;
         public byte[] FileName = new byte[0];
+        protected PacketFilePart(byte cmd, byte devType) : base(cmd, devType) { }
+    }
+
+    public class PacketGetZwjBackupFile : PacketFilePart
+    {
         public PacketGetZwjBackupFile(byte devType) : base(133, devType) { }
     }
 
@@ -99,13 +105,8 @@ namespace UPGRADE_ZWJ
         public uint FileDataLen;
     }
 
-    public class PacketGetSvrBackupFile : Packet
+    public class PacketGetSvrBackupFile : PacketFilePart
     {
-        public CmdDefine.DATA_TYPE DataType;
-        public byte[] Guid = new byte[0];
-        public uint Offset;
-        public uint FileLen;
-        public byte[] FileName = new byte[0];
         public PacketGetSvrBackupFile(byte devType) : base(135, devType) { }
     }
 

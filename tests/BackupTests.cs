@@ -11,7 +11,6 @@ namespace Tests
 {
     public class BackupTests
     {
-        private static readonly string Machines = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../machines.ini");
         private static readonly string Flash = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/flash");
         private const string Older = "20240101000000_4S_1.04.00";
 
@@ -31,7 +30,7 @@ namespace Tests
         [Fact]
         public void BackupStoresTheFlashFilesOfEachMachine()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.BackupData, DevType.type.SCZT_V3, 4, 9))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.BackupData, DevType.type.SCZT_V3, 4, 9))
             {
                 Assert.Null(rig.Start(""));
                 rig.WaitDone();
@@ -50,7 +49,7 @@ namespace Tests
         [Fact]
         public void RecoveryWritesTheChosenBackupBack()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
             {
                 string file = Path.Combine(rig.Server.FindMachine(DevType.type.SCZT_V3, 4).FlashDir, "devinfo.cfg");
                 File.WriteAllText(file, "changed");
@@ -66,7 +65,7 @@ namespace Tests
         [Fact]
         public void CorruptBackupFailsTheRecovery()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
             {
                 rig.Server.Backups[4][Older].Files.Values.First()[0] ^= 0xFF;
                 Assert.Null(rig.Start(""));
@@ -81,11 +80,11 @@ namespace Tests
         [Fact]
         public void BackupAndRecoveryRefusals()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.BackupData, DevType.type.BTS8500, 1))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.BackupData, DevType.type.BTS8500, 1))
                 Assert.Equal(R.chlWorkingWhenBackup, rig.Start(""));
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4, 9))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4, 9))
                 Assert.Equal(R.selectOneZwjRecovery, rig.Start(""));
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.Recovery, DevType.type.SCZT_V3, 4))
             {
                 Assert.Null(rig.Start(""));
                 ChooseVersion("20240102000000_4S_1.04.00_B_20240102_01");

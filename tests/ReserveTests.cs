@@ -14,8 +14,7 @@ namespace Tests
     // The host's part of reserved upgrades: windows kept in a list, AppointmentUpgradeLogic driving them.
     public class ReserveTests : IDisposable
     {
-        private static readonly string Machines = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../machines.ini");
-        private readonly StandIn.Server _server = StandIn.Server.Start("127.0.0.1", Machines);
+        private readonly StandIn.Server _server = StandIn.Server.Start("127.0.0.1", Ui.Machines);
         private readonly Network.Client _client = new Network.Client();
         private readonly AppointmentUpgradeLogic _logic = new AppointmentUpgradeLogic();
         private List<Form> _list = new List<Form>();
@@ -106,11 +105,11 @@ namespace Tests
         [Fact]
         public void FourthTaskWaitsAndExitNamesRunningFixtures()
         {
-            var forms = new[] { Reserve(3, 1), Reserve(13, 2), Reserve(14, 3), Reserve(15, 4) };
-            Ready(1, 3);
-            Ready(2, 13);
-            Ready(3, 14);
-            Ready(4, 15);
+            var forms = new[] { Reserve(13, 1), Reserve(14, 2), Reserve(15, 3), Reserve(16, 4) };
+            Ready(1, 13);
+            Ready(2, 14);
+            Ready(3, 15);
+            Ready(4, 16);
             Assert.Equal(ZwjUpgrade.Type.reserveWait, forms[3].Upgrade.Typee);
             bool presence = false, allowed = false;
             Ui.Post(() => allowed = _logic.UpgradeAllowDispose(_list, false, ref presence));
@@ -118,6 +117,7 @@ namespace Tests
             Assert.StartsWith(R.fixture + "1、2、3", ask);
             Ui.Until(() => allowed);
             Assert.True(presence);
+            Ui.Until(() => forms.Take(3).All(f => f.Upgrade.Typee == ZwjUpgrade.Type.reserveFinish), 30000);
         }
     }
 }

@@ -60,5 +60,8 @@ namespace Tests
         }
 
         public static string DevicesFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/devices.ini"); } }
+
+        // The stand-in server of the upgrade tests.
+        public static string Machines { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../machines.ini"); } }
     }
 }

@@ -10,13 +10,12 @@ namespace Tests
 {
     public class UpgradeTests
     {
-        private static readonly string Machines = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../machines.ini");
 
         // Job 3: a 4S_4 package over a 4S_4 machine: backup, TFTP push of update.img, install, restart, Finish.
         [Fact]
         public void DirectUpgradeOf4XMachinePushesTheImageAndFinishes()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
             {
                 const string ver = "4S_4.21.00_B_20240401_00";
                 byte[] img = Rig.Image(ver, "new firmware");
@@ -33,7 +32,7 @@ namespace Tests
         [Fact]
         public void SmoothUpgradeOf1XMachineSendsTheBinAndFinishes()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeSmooth, DevType.type.SCZT_V3, 4))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeSmooth, DevType.type.SCZT_V3, 4))
             {
                 string bin = Path.Combine(Path.GetTempPath(), "4S_1.06.00.bin");
                 var buf = new byte[3000];
@@ -52,7 +51,7 @@ namespace Tests
         [Fact]
         public void RefusedImageFailsTheRowAndRaisesTheResult()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
             {
                 const string ver = "4S_4.21.00_B_20240401_00";
                 Assert.Null(rig.Start(Rig.Package(ver, Rig.Image(ver, "new firmware", corrupt: true))));
@@ -69,7 +68,7 @@ namespace Tests
         [Fact]
         public void PackageRulesRefuseBeforeAnyMachineIsTouched()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
             {
                 Assert.Equal(R.upgradeFilePathEmpty, rig.Start(""));
                 Assert.Equal(R.upgradeFileNotExist, rig.Start("/nonexistent/4S_4.21.00_B_20240401_00.zip"));
@@ -94,7 +93,7 @@ namespace Tests
         [Fact]
         public void RecentDfUploadRefusesTheUpgrade()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 5))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 5))
             {
                 rig.Upgrade.StartThread();
                 Ui.Until(() => rig.Upgrade.DicLastRecDf.Count > 0);
@@ -106,7 +105,7 @@ namespace Tests
         [Fact]
         public void DirectUpgradeOf2XTo4XRemapsTheNewDevice()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
             {
                 Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));
                 rig.WaitDone();
@@ -125,7 +124,7 @@ namespace Tests
         [Fact]
         public void UnansweredMapIsSentAgain()
         {
-            using (var rig = new Rig(Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8500, 6))
             {
                 rig.Server.DropMaps = 1;
                 Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));

@@ -139,14 +139,8 @@ namespace Common
         }
     }
 
-    public class AuxChl
+    public class AuxChl : ChlBase
     {
-        public DevType.type DevType { get; set; }
-        public ushort DevID { get; set; }
-        public int UnitID { get; set; }
-        public int ChlID { get; set; }
-        public int RealChlID { get; set; }
-        public ChlType.type ChlType { get; set; }
     }
 
     public class TempBoxMapItem

@@ -77,9 +77,9 @@ namespace StandIn
         private void SetTftp(Machine m, FtpUpgradeType.UpgradeType type, string dir)
         {
             string folder = Path.Combine(BTS.ZwjUpgradeTempDir(), dir ?? "");
-            bool ok = m.Device.IsOnline && (type == FtpUpgradeType.UpgradeType.IMAGE || type == FtpUpgradeType.UpgradeType.ZWJ && m.IsPlusFamily
+            bool ok = m.Device.IsOnline && (type == FtpUpgradeType.UpgradeType.IMAGE || type == FtpUpgradeType.UpgradeType.ZWJ && m.Is4XOrLater
                 || type == FtpUpgradeType.UpgradeType.UpgradeTFTP || type == FtpUpgradeType.UpgradeType.UpgradeZWJ || Directory.Exists(folder));
-            if (ok && (type == FtpUpgradeType.UpgradeType.IMAGE || type == FtpUpgradeType.UpgradeType.ZWJ && m.IsPlusFamily)) m.OpenTftp();
+            if (ok && (type == FtpUpgradeType.UpgradeType.IMAGE || type == FtpUpgradeType.UpgradeType.ZWJ && m.Is4XOrLater)) m.OpenTftp();
             var ev = Event(NetEvent.type.evtSetTftp, m);
             ev.Result = ok ? 0u : 1u;
             Post(null, ev);
@@ -104,7 +104,7 @@ namespace StandIn
                     break;
                 case FtpUpgradeType.UpgradeType.ZWJ:
                 case FtpUpgradeType.UpgradeType.zwjFolder:
-                    if (m.IsPlusFamily) break;
+                    if (m.Is4XOrLater) break;
                     // A 2X machine being recovered fetches its own files from the PC's TFTP folder (<dir>/<id>/).
                     string own = Path.Combine(folder, m.Device.DevID.ToString(), m.ArchiveName);
                     if (File.Exists(own))

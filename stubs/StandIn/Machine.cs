@@ -116,7 +116,8 @@ namespace StandIn
             }
         }
 
-        public bool IsPlusFamily { get { return Device.DevType >= DevType.type.BTS8510 && Device.DevType < DevType.type.CLOUD; } }
+        // 4X-and-later machines: TFTP receiver, device information with serial number and lower machines.
+        public bool Is4XOrLater { get { return Device.DevType >= DevType.type.BTS8510 && Device.DevType < DevType.type.CLOUD; } }
 
 
         public void OpenTftp()
@@ -133,7 +134,7 @@ namespace StandIn
         // Device information that 4X-and-later machines report (serial number, lower machines).
         public void ReportDevInfo()
         {
-            if (!IsPlusFamily)
+            if (!Is4XOrLater)
             {
                 Device.DevInfoPlus = null;
                 return;
@@ -228,10 +229,12 @@ namespace StandIn
                             data.Write(pkt, 4, pkt.Length - 4);
                             expect++;
                         }
+                        bool last = block == expect - 1 && pkt.Length - 4 < blk;
+                        // The file is there before the last ACK lets the sender go on.
+                        if (last) lock (_m.Received) _m.Received[name] = data.ToArray();
                         tid.Send(new byte[] { 0, 4, pkt[2], pkt[3] }, 4, from);
-                        if (block == expect - 1 && pkt.Length - 4 < blk) break;
+                        if (last) break;
                     }
-                    lock (_m.Received) _m.Received[name] = data.ToArray();
                 }
             }
 
