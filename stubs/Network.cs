@@ -187,15 +187,9 @@ namespace Network
     // The connection to the server's middle-machine backup service (a port of the server).
     public class UpgradeZwjClient : OnLine
     {
-        public ushort Port { get; private set; }
-
-        public object Owner { get; private set; }
-
         public UpgradeZwjClient(string svrIP, object owner, ushort port)
         {
             SvrIP = svrIP;
-            Owner = owner;
-            Port = port;
             _server = StandIn.Server.Find(svrIP);
             if (_server != null) _server.AttachBackup(this);
         }

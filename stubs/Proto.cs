@@ -15,8 +15,6 @@ namespace Google.ProtocolBuffers
 
         public static ByteString CopyFromUtf8(string s) { return new ByteString(Encoding.UTF8.GetBytes(s)); }
 
-        public byte[] ToByteArray() { return (byte[])_bytes.Clone(); }
-
         public string ToStringUtf8() { return Encoding.UTF8.GetString(_bytes); }
     }
 }
