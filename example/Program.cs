@@ -1,5 +1,5 @@
 // The host's part: start the stand-in server from a devices file, connect, open the upgrade window.
-// Example.exe <devices file> <device type> <device IDs, comma separated> [Smooth8X <8X device type> | reserve <fixture ID>]
+// Example.exe <devices file> <device type> <device IDs, comma separated> [Smooth8X <8X device type> | reserve <fixture ID> | continue]
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -21,12 +21,23 @@ static class Program
 
         var devType = (DevType.type)Enum.Parse(typeof(DevType.type), args[1]);
         var ids = args[2].Split(',').Select(ushort.Parse).ToList();
-        string mode = args.Length > 4 ? args[3] : "";
+        string mode = args.Length > 3 ? args[3] : "";
+        if (mode == "continue")
+        {
+            // Batch history continuation of the listed devices' channels, as the host runs it.
+            var his = new HisContinueMultLoading(new SysConfigParam(), client, ids.SelectMany(id => client.LookForChls(devType, id)).ToList());
+            his.InitAllTask();
+            his.RunAllTask();
+            foreach (var task in his.ListTask)
+                Console.WriteLine("{0}: {1} {2}", task, task.StatusStr, task.LoadErrCode);
+            return;
+        }
         // The client opens the window again whenever the user asks (e.g. recovery after a backup).
         do
         {
             var form = new ZwjUpdateAll(client, devType, ids);
             form.Upgrade.SvrIP = svrIP;
+            form.Upgrade.OnUpgradeResult += (s, e) => Console.WriteLine("upgrade result: fixture {0}, success {1}, {2}", e.FixID, e.Success, e.ErrCode);
             if (mode == "Smooth8X")
             {
                 form.Upgrade.Typee = ZwjUpgrade.Type.Smooth8X;
