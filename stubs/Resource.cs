@@ -54,8 +54,8 @@ namespace Common.Resource
         public const string lastDfFailed = "Last df failed";
         public const string loadFileTimeOut = "Load file time out";
         public const string loadStepDataFailed = "Load step data failed";
-        public const string MakeProgress0Send1 = "Make progress0 send1";
-        public const string MakeProgress0Send4 = "Make progress0 send4";
+        public const string MakeProgress0Send1 = "Upgrade of the middle machine finished";
+        public const string MakeProgress0Send4 = "Upgrade of the middle machine is ready";
         public const string moveChlData = "Move chl data";
         public const string moveFailedChl = "Move failed chl";
         public const string MoveTestData = "Move test data";
@@ -73,8 +73,8 @@ namespace Common.Resource
         public const string rangeDiff = "Range diff";
         public const string recoveryData = "Recovery data";
         public const string RecoveryFinish = "Recovery finish";
-        public const string RepeatUpPrompt = "Repeat up prompt";
-        public const string ReserExitprompt = "Reser exitprompt";
+        public const string RepeatUpPrompt = ": already have a reserved upgrade task. Reserve them again?";
+        public const string ReserExitprompt = ": their reserved middle-machine upgrades still wait. Leave anyway?";
         public const string select = "Select";
         public const string selectOneZwjRecovery = "Select one zwj recovery";
         public const string SendAdapterMapFailed = "Send adapter map failed";
@@ -104,9 +104,9 @@ namespace Common.Resource
         public const string unableUpgradeVer = "Device {0}-{1}: version {2} can not be upgraded";
         public const string undefineUpgradeFileVer = "Undefine upgrade file ver";
         public const string upgrade = "Upgrade";
-        public const string upgrade3XTip = "Upgrade3 xtip";
+        public const string upgrade3XTip = "The selected middle machines will be replaced by the new device type and their running tests continued. Go on?";
         public const string upgradeDirect = "Upgrade direct";
-        public const string UpgradeDirectTip = "Upgrade direct tip";
+        public const string UpgradeDirectTip = "A direct upgrade restarts the middle machines and stops the tests running on them. Go on?";
         public const string upgradeFile = "Upgrade file";
         public const string upgradeFileEmpty = "Upgrade file empty";
         public const string upgradeFileInvalid = "Upgrade file invalid";
@@ -121,7 +121,7 @@ namespace Common.Resource
         public const string upgradeTypeErr = "Upgrade type err";
         public const string upgradeVerErr = "Upgrade ver err";
         public const string upgradeVerTip = "Upgrade ver tip";
-        public const string UpgradExitprompt = "Upgrad exitprompt";
+        public const string UpgradExitprompt = ": their middle machines are still upgrading. Leave anyway?";
         public const string upgradeZwj = "Upgrade zwj";
         public const string Upgrading = "Upgrading";
         public const string upgreadTftpErr = "Upgread tftp err";
@@ -132,9 +132,9 @@ namespace Common.Resource
         public const string xwj = "Xwj";
         public const string zwj = "Zwj";
         public const string zwjIP = "Zwj ip";
-        public const string zwjRecoverCheck = "Zwj recover check";
+        public const string zwjRecoverCheck = "Write the chosen backup back to the middle machine?";
         public const string ZwjUpgradeEnable = "Device {0}-{1} of version {2} can not take a {3} package";
-        public const string zwjVerBackTip = "Zwj ver back tip";
+        public const string zwjVerBackTip = "The package is older than the version on the middle machine. Roll back to it?";
     }
 
     public static class Resource1

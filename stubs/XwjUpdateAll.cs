@@ -1,3 +1,6 @@
+// Stand-in for the client's lower-machine (下位机, XWJ) upgrade window, which is not in this code: the host
+// hands its forms to AppointmentUpgradeLogic. It holds only the state that logic reads and sets;
+// StartUpgrade does no upgrade.
 using System.Collections.Generic;
 using System.Windows.Forms;
 
