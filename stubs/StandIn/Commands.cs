@@ -83,7 +83,19 @@ namespace StandIn
             var ev = Event(NetEvent.type.evtSetTftp, m);
             ev.Result = ok ? 0u : 1u;
             Post(null, ev);
-            if (!ok) return;
+            // A machine answers what it did with the folder or the received file only after doing it.
+            if (ok) Later(() => AfterSetTftp(m, type, folder));
+        }
+
+        private const int WorkMs = 200;
+
+        private void Later(Action work)
+        {
+            System.Threading.Tasks.Task.Delay(WorkMs).ContinueWith(t => Enqueue(work));
+        }
+
+        private void AfterSetTftp(Machine m, FtpUpgradeType.UpgradeType type, string folder)
+        {
             switch (type)
             {
                 case FtpUpgradeType.UpgradeType.UpgradeTFTP:
@@ -168,12 +180,12 @@ namespace StandIn
             }
             if (m.Pending != null)
             {
-                Install(m, m.Pending.Item1, m.Pending.Item2);
+                Later(() => Install(m, m.Pending.Item1, m.Pending.Item2));
                 return;
             }
             int pos = 512;
             uint binVer = EncodeDecodeBase.DecodeUInt32(buf.ToList(), ref pos, false);
-            Restart(m, string.Format("4S_1.{0:D2}.00", binVer), m.TypeOf("4S_1", binVer));
+            Later(() => Restart(m, string.Format("4S_1.{0:D2}.00", binVer), m.TypeOf("4S_1", binVer)));
         }
 
         // Offline at once, online a second later as the new type with the new version (a new device when the type changes).

@@ -72,9 +72,11 @@ namespace StandIn
             }
         }
 
+        // The server answers a moment after the command, once its tables are written: by then the sender has gone on
+        // (a timeout thread that sent a map again has started its next timeout, which the answer stops).
         private void Answer(NetEvent.type type, DevType.type devType, ushort devID, object msg1 = null, object msg2 = null, object msg3 = null)
         {
-            Post(null, new NetEvent { MsgType = type, DevType = (byte)devType, DevID = devID, Msg1 = msg1, Msg2 = msg2, Msg3 = msg3 });
+            System.Threading.Tasks.Task.Delay(20).ContinueWith(t => Post(null, new NetEvent { MsgType = type, DevType = (byte)devType, DevID = devID, Msg1 = msg1, Msg2 = msg2, Msg3 = msg3 }));
         }
 
         partial void OnMapCommand(string cmd, object[] args, ref bool handled)
