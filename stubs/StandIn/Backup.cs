@@ -37,7 +37,7 @@ namespace StandIn
             Attach(client);
             client.SetConnected(true);
             // Connecting takes a moment: OnLine comes after the caller has attached its handler.
-            System.Threading.Tasks.Task.Delay(20).ContinueWith(t => Post(client, new NetEvent { MsgType = NetEvent.type.OnLine }));
+            Later(20, () => Post(client, new NetEvent { MsgType = NetEvent.type.OnLine }));
         }
 
         public BackupSet BackupOf(ushort devID, string name)
@@ -216,7 +216,7 @@ namespace StandIn
                     break;
                 case CmdDefine.END_FLAG.FINISH:
                     // The machine restarts a moment after it answered.
-                    if (m != null) System.Threading.Tasks.Task.Delay(100).ContinueWith(t => Enqueue(() => Restart(m, m.Device.ZwjVer, m.Device.DevType)));
+                    if (m != null) Later(100, () => Restart(m, m.Device.ZwjVer, m.Device.DevType));
                     break;
             }
             return r;

@@ -84,15 +84,10 @@ namespace StandIn
             ev.Result = ok ? 0u : 1u;
             Post(null, ev);
             // A machine answers what it did with the folder or the received file only after doing it.
-            if (ok) Later(() => AfterSetTftp(m, type, folder));
+            if (ok) Later(WorkMs, () => AfterSetTftp(m, type, folder));
         }
 
         private const int WorkMs = 200;
-
-        private void Later(Action work)
-        {
-            System.Threading.Tasks.Task.Delay(WorkMs).ContinueWith(t => Enqueue(work));
-        }
 
         private void AfterSetTftp(Machine m, FtpUpgradeType.UpgradeType type, string folder)
         {
@@ -180,12 +175,12 @@ namespace StandIn
             }
             if (m.Pending != null)
             {
-                Later(() => Install(m, m.Pending.Item1, m.Pending.Item2));
+                Later(WorkMs, () => Install(m, m.Pending.Item1, m.Pending.Item2));
                 return;
             }
             int pos = 512;
             uint binVer = EncodeDecodeBase.DecodeUInt32(buf.ToList(), ref pos, false);
-            Later(() => Restart(m, string.Format("4S_1.{0:D2}.00", binVer), m.TypeOf("4S_1", binVer)));
+            Later(WorkMs, () => Restart(m, string.Format("4S_1.{0:D2}.00", binVer), m.TypeOf("4S_1", binVer)));
         }
 
         // Offline at once, online a second later as the new type with the new version (a new device when the type changes).
@@ -196,7 +191,7 @@ namespace StandIn
             var off = Event(NetEvent.type.evtSetDevType, m);
             off.Msg1 = false;
             Post(null, off);
-            System.Threading.Tasks.Task.Delay(RestartMs).ContinueWith(t => Enqueue(() => ComeBack(m, version, newType)));
+            Later(RestartMs, () => ComeBack(m, version, newType));
         }
 
         public int RestartMs { get; set; } = 1000;

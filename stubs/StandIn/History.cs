@@ -39,7 +39,7 @@ namespace StandIn
             }
             var e = new NetEvent { MsgType = ok ? NetEvent.type.hiscontinuesuccess : NetEvent.type.hiscontinuefailed, GlobalCmdIndex = index,
                 DevType = (byte)chl.DevType, DevID = chl.DevID };
-            System.Threading.Tasks.Task.Delay(50).ContinueWith(t => Post(from, e));
+            Later(50, () => Post(from, e));
             return index;
         }
     }

@@ -76,7 +76,7 @@ namespace StandIn
         // (a timeout thread that sent a map again has started its next timeout, which the answer stops).
         private void Answer(NetEvent.type type, DevType.type devType, ushort devID, object msg1 = null, object msg2 = null, object msg3 = null)
         {
-            System.Threading.Tasks.Task.Delay(20).ContinueWith(t => Post(null, new NetEvent { MsgType = type, DevType = (byte)devType, DevID = devID, Msg1 = msg1, Msg2 = msg2, Msg3 = msg3 }));
+            Later(20, () => Post(null, new NetEvent { MsgType = type, DevType = (byte)devType, DevID = devID, Msg1 = msg1, Msg2 = msg2, Msg3 = msg3 }));
         }
 
         partial void OnMapCommand(string cmd, object[] args, ref bool handled)

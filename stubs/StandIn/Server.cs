@@ -91,6 +91,12 @@ namespace StandIn
             catch (InvalidOperationException) { }
         }
 
+        // Work the server or a machine does a moment later, on the server's thread.
+        private void Later(int ms, Action work)
+        {
+            System.Threading.Tasks.Task.Delay(ms).ContinueWith(t => Enqueue(work));
+        }
+
         partial void OnCommand(OnLine from, string cmd, object[] args, ref bool handled);
 
         private void Handle(OnLine from, string cmd, object[] args)
