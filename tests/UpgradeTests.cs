@@ -120,7 +120,7 @@ namespace Tests
             }
         }
 
-        // A map step without answer is sent again after its timeout (the stand-in answers only the second).
+        // A map and an adapter map without answer are sent again after their timeouts (the stand-in answers only the second).
         [Fact]
         public void UnansweredMapIsSentAgain()
         {
@@ -128,9 +128,10 @@ namespace Tests
             {
                 rig.Server.DropMaps = 1;
                 Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));
-                Ui.Until(() => rig.Upgrade.IsUpdateFinished, 60000);
+                Ui.Until(() => rig.Upgrade.IsUpdateFinished, 90000);
                 Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(6).UpgradeStatus);
                 Assert.Equal(2, rig.Server.MapsReceived);
+                Assert.Equal(2, rig.Server.AdapterMapsReceived);
             }
         }
     }

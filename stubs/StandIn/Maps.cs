@@ -11,9 +11,10 @@ namespace StandIn
 {
     public partial class Server
     {
-        // Map commands a test wants answered late: the first DropMaps PacketSendChlMap70 get no answer.
+        // Map commands a test wants answered late: the first DropMaps PacketSendChlMap70 and adapter maps get no answer.
         public int DropMaps { get; set; }
         public int MapsReceived { get; private set; }
+        public int AdapterMapsReceived { get; private set; }
 
         private static uint Uid(DevType.type type, int devID) { return ValueValidate.MakeDevUid((byte)type, devID); }
 
@@ -136,6 +137,7 @@ namespace StandIn
                     Answer(NetEvent.type.evtSaveDevMapToSvr, (DevType.type)args[0], (ushort)args[1]);
                     return;
                 case "AdapterMapPlus":
+                    if (++AdapterMapsReceived <= DropMaps) return;
                     Answer(NetEvent.type.evtDigFormSaveMapToSvr, (DevType.type)args[0], (ushort)args[1]);
                     return;
                 case "SetParalDB":

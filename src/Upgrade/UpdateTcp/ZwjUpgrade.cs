@@ -197,6 +197,17 @@ namespace Upgrade
                     }
                     this.StartTimeOutThread(row);
                     break;
+                case UpdateZwjStatus.type.AdapterMap:
+                    if (row.RunTimeOutCount >= 3)
+                    {
+                        LogFile.LogErr("适配器映射命令重发3次，认为发送失败");
+                        this.SetStatus(row, UpdateZwjStatus.type.Failed, Resource.SendAdapterMapFailed);
+                        return;
+                    }
+                    row.RunTimeOutCount++;
+                    LogFile.LogHit(string.Format("第{0}次重发适配器映射", row.RunTimeOutCount));
+                    this.RunAdapterMap(row);
+                    break;
                 case UpdateZwjStatus.type.WaitRestart:
                     LogFile.LogErr("等待中位机重启超时，认为升级失败");
                     this.SetStatus(row, UpdateZwjStatus.type.Failed, Resource.failedWaitZwjRestart);
