@@ -23,7 +23,8 @@ namespace Tests
             return rig;
         }
 
-        // Job 7: both running channels of a 4X machine continue on the 8X machine from their ES files.
+        // Job 7: both running channels of a 4X machine continue on the 8X machine from their ES files
+        // (its thermostat map is removed from the old type on the way).
         [Fact]
         public void Smooth8XContinuesEachRunningChannelFromItsEsFile()
         {

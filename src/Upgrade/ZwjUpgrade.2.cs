@@ -278,6 +278,8 @@ namespace Upgrade
                 {
                     row.DicMap[strKey] = new TempBoxMapTeam();
                 }
+                row.DicMap[strKey].Action = item.Action;
+                row.DicMap[strKey].OtherDevType = item.OtherDevType;
                 row.DicMap[strKey].ListMap.Add(item);
             }
 
