@@ -52,7 +52,8 @@ namespace Tests
             }
         }
 
-        // Job 9: a host continues three channels; the offline and the locked one are refused with their reasons.
+        // Job 9: a host continues four channels; the offline and the locked one are refused with their reasons,
+        // and the one whose record was cut off while written is refused too.
         [Fact]
         public void BatchContinuationChecksEachChannel()
         {
@@ -63,7 +64,8 @@ namespace Tests
                 var his = new HisContinueMultLoading(new SysConfigParam(), client, client.LookForChls(DevType.type.BTS8510, 12));
                 his.InitAllTask();
                 his.RunAllTask();
-                Assert.Equal(new[] { R.chlOffline, R.chlLocked, "" }, his.ListTask.Select(t => t.LoadErrCode));
+                Assert.Equal(new[] { R.chlOffline, R.chlLocked, "" }, his.ListTask.Take(3).Select(t => t.LoadErrCode));
+                Assert.NotEmpty(his.ListTask[3].LoadErrCode);
                 Assert.Equal(Task.Status.Finished, his.ListTask[2].ContinueStatus);
                 var c = Assert.Single(server.Continuations);
                 Assert.Equal(201u, c.HisTestID);

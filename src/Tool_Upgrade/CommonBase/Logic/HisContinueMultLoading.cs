@@ -676,6 +676,7 @@ namespace Upgrade
             catch (Exception ex)
             {
                 LogFile.LogErr(ex.ToString());
+                task.LoadErrCode = ex.Message;
             }
             finally
             {                         
