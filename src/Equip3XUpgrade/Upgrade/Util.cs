@@ -12,6 +12,6 @@ namespace Upgrade
 
     public class EventEnable : System.EventArgs
     {
-        bool IsEnable { get; set; }
+        public bool IsEnable { get; set; }
     }
 }
