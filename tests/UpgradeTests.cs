@@ -45,6 +45,13 @@ namespace Tests
                 Ui.Until(() => rig.Row(4).NewVerStr == "4S_1.06.00");
                 Assert.Equal(2, rig.Server.Backups[4][rig.Server.CurrentBackup[4]].Files.Count);
             }
+            // 1X to 2X from a zip: without its archiver (7za.exe) the backed-up flash can't be packed, so the row fails.
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeSmooth, DevType.type.BTS8500, 7))
+            {
+                Assert.Null(rig.Start(Rig.Package("4S_2.15.11.00_B_20240401_00")));
+                rig.WaitDone();
+                Assert.Equal(string.Format(Common.Resource.Resource1.failed, UpdateZwjStatus.Text(UpdateZwjStatus.type.GetSvrFile)), rig.Row(7).ToolTip);
+            }
         }
 
         // Job 10: a machine that refuses the image (MD5 error 201) fails its row and notifies the host.

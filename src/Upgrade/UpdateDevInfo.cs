@@ -206,7 +206,11 @@ namespace Upgrade
                     UpdateProgress(row, 100);
                      if (row.UpdateTypee == UpdateDevInfo.UpdateType.ZWJ_4S_1X_To_2X)//4S1X转换
                     {
-                        CompressZwjFlashFile(row, sDevID);
+                        if (!CompressZwjFlashFile(row, sDevID))
+                        {
+                            SetStatus(row, UpdateZwjStatus.type.Failed, string.Format(Resource1.failed, UpdateZwjStatus.Text(row.UpgradeStatus)));
+                            return;
+                        }
 
                         SetStatus(row, UpdateZwjStatus.type.SetTftp, string.Empty);
                         _client.SendSetTftp(row.OldDevType, sDevID, FtpUpgradeType.UpgradeType.IMAGE, TftpDir,
@@ -265,7 +269,7 @@ namespace Upgrade
             }
         }
 
-        private void CompressZwjFlashFile(UpdateDevInfo row, UInt16 sDevID)
+        private bool CompressZwjFlashFile(UpdateDevInfo row, UInt16 sDevID)
         {
             try
             {
@@ -280,10 +284,12 @@ namespace Upgrade
                 LogFile.LogHit(String.Format("设备{0} 压缩文件:{1}", sDevID, proc.StartInfo.Arguments));
                 proc.Start();
                 proc.WaitForExit();
+                return proc.ExitCode == 0;
             }
             catch (System.Exception exc)
             {
                 LogFile.LogErr(exc.ToString());
+                return false;
             }
         }
 
