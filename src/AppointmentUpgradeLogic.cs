@@ -258,10 +258,10 @@ namespace Upgrade
                     }
                     else if (childForm is XwjUpdateAll)
                     {
-                        XwjUpdateAll zwj = (XwjUpdateAll)childForm;
-                        if (zwj.Upgrade.Typee == XwjUpdate.Type.reserveWait)
+                        XwjUpdateAll xwj = (XwjUpdateAll)childForm;
+                        if (xwj.Upgrade.Typee == XwjUpdate.Type.reserveWait)
                         {
-                            foreach (var id in zwj.Upgrade.ListDevID)
+                            foreach (var id in xwj.Upgrade.ListDevID)
                             {
                                 Int32 sid = id;
                                 if (!zReErrorList.Contains(sid))
@@ -270,9 +270,9 @@ namespace Upgrade
                                 }
                             }
                         }
-                        else if (zwj.Upgrade.Typee == XwjUpdate.Type.reserveRunning)
+                        else if (xwj.Upgrade.Typee == XwjUpdate.Type.reserveRunning)
                         {
-                            foreach (var id in zwj.Upgrade.ListDevID)
+                            foreach (var id in xwj.Upgrade.ListDevID)
                             {
                                 Int32 sid = id;
                                 if (!zRunErrorList.Contains(sid))

@@ -781,15 +781,15 @@ namespace Upgrade
 
                 if (row.OldZwjVer == ZWjVersion.ZWJ_4S_8X || row.OldZwjVer == ZWjVersion.ZWJ_6S_0X || row.OldZwjVer == ZWjVersion.ZWJ_4S_4X || row.OldZwjVer == ZWjVersion.ZWJ_4S_5X)
                 {
-                    Device rt = _client.LookForDev(row.OldDevType, sDevID);
-                    if (rt == null)
+                    Device dev = _client.LookForDev(row.OldDevType, sDevID);
+                    if (dev == null)
                     {
                         LogFile.LogHit(string.Format("查找设备{0}失败", sDevID));
                         SetStatus(row, UpdateZwjStatus.type.Failed,  string.Format(Common.Resource.Resource1.failed, UpdateZwjStatus.Text(row.UpgradeStatus)));
                         return; 
                     }
                     SetStatus(row, UpdateZwjStatus.type.OldZwjPN);
-                    OnAfterGetSn(row, sDevID, ((BTSPLUS.TRespGetDeviceInfo)(object)rt.DevInfoPlus).DeviceInfo.SN.ToStringUtf8());
+                    OnAfterGetSn(row, sDevID, ((BTSPLUS.TRespGetDeviceInfo)(object)dev.DevInfoPlus).DeviceInfo.SN.ToStringUtf8());
                 }
                 else
                 {

@@ -250,7 +250,7 @@ namespace Upgrade
 
             strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, (int)row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
             dataView = MySqlHelper.Execute(this._client.SvrIP, strCmdTrans, false);
-            List<PacketDelChlMap.ChlMap> listMap1 = new List<PacketDelChlMap.ChlMap>();
+            List<PacketDelChlMap.ChlMap> listDelMap = new List<PacketDelChlMap.ChlMap>();
 
             for (int index = 0; index < dataView.Count; ++index)
             {
@@ -259,10 +259,10 @@ namespace Upgrade
                 item.ChlIDMap = Sql.ParseByte(dataView, index, "chl_map_id");
                 item.AuxChlIDMap = Sql.ParseByte(dataView, index, "aux_chl_map_id");
                 item.RealChlID = Sql.ParseByte(dataView, index, "real_chl_id");
-                listMap1.Add(item);
+                listDelMap.Add(item);
             }
 
-            this._client.SendSetChlMapDb(row.NewDevType, row.DevId, listMap1,listMap);
+            this._client.SendSetChlMapDb(row.NewDevType, row.DevId, listDelMap,listMap);
             StartTimeOutThread(row);
         }
 
@@ -277,28 +277,28 @@ namespace Upgrade
             {
                 return;
             }
-            UpdateDevInfo info1 = LookForRow(e.DevID, true);
-            if (info1 == null)
+            UpdateDevInfo row = LookForRow(e.DevID, true);
+            if (row == null)
             {
                 return;
             }
-            if (info1.UpgradeStatus != UpdateZwjStatus.type.ResetMap)
+            if (row.UpgradeStatus != UpdateZwjStatus.type.ResetMap)
             {
                 return;
             }
-            if ((info1.ThreadTimeOut != null) && info1.ThreadTimeOut.IsAlive)
+            if ((row.ThreadTimeOut != null) && row.ThreadTimeOut.IsAlive)
             {
-                info1.ThreadTimeOut.Abort();
+                row.ThreadTimeOut.Abort();
             }
             if (bResult)
             {
-                SetStatus(info1, UpdateZwjStatus.type.SendMap, "");
-                info1.RunTimeOutCount = 0;
-                this.RunSend4XMap(info1);
+                SetStatus(row, UpdateZwjStatus.type.SendMap, "");
+                row.RunTimeOutCount = 0;
+                this.RunSend4XMap(row);
             }
             else
             {
-                SetStatus(info1, UpdateZwjStatus.type.Failed, Common.Resource.Resource.failedSetMapDb);
+                SetStatus(row, UpdateZwjStatus.type.Failed, Common.Resource.Resource.failedSetMapDb);
             }
         }
         #endregion

@@ -729,9 +729,9 @@ namespace Upgrade
                 BinGuid guid = new BinGuid();
                 if (guid.EnableGuid(buf, 348))
                 {
-                    var objGuild = guid.GetGuid();
-                    Array.Copy(StructChange.StructToBytes(objGuild), 0, buf, 4096, 27);
-                    LogFile.LogHit(string.Format("设备{0}-{1}自动生成GUID:{2}", row.OldDevType, row.DevId, StrChg.BufToStr16(objGuild.btGuid, false)));
+                    var objGuid = guid.GetGuid();
+                    Array.Copy(StructChange.StructToBytes(objGuid), 0, buf, 4096, 27);
+                    LogFile.LogHit(string.Format("设备{0}-{1}自动生成GUID:{2}", row.OldDevType, row.DevId, StrChg.BufToStr16(objGuid.btGuid, false)));
                 }
 
                 SetStatus(row, UpdateZwjStatus.type.SendFile, string.Empty);

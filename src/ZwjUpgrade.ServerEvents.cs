@@ -11,7 +11,7 @@ namespace Upgrade
 {
     public partial class ZwjUpgrade :IStepDownloadStepGuidFile  
     {
-        private void Aa_OnProgress(ITftpTransfer transfer, TftpTransferProgress progress)
+        private void Upload_OnProgress(ITftpTransfer transfer, TftpTransferProgress progress)
         {
             LogFile.LogDebug(string.Format("TFTP发送进度：{0} {1}, 总大小:{2},当前大小:{3}", transfer.Filename, progress, progress.TotalBytes, progress.TransferredBytes));
             if (_dicTftpClient.ContainsKey(transfer))
@@ -25,7 +25,7 @@ namespace Upgrade
             }
         }
 
-        private void Aa_OnFinished(ITftpTransfer transfer)
+        private void Upload_OnFinished(ITftpTransfer transfer)
         {
             LogFile.LogHit(string.Format("TFTP发送完成：{0}", transfer.Filename));
             if (_dicTftpClient.ContainsKey(transfer))
@@ -75,7 +75,7 @@ namespace Upgrade
             }
         }
         
-        private void Aa_OnError(ITftpTransfer transfer, TftpTransferError error)
+        private void Upload_OnError(ITftpTransfer transfer, TftpTransferError error)
         {
             LogFile.LogHit(string.Format("TFTP客户端错误日志：{0} {1}", transfer.Filename, error.ToString(), "iso-8859-1", "GBK"));
             if (_dicTftpClient.ContainsKey(transfer))

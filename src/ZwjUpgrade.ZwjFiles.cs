@@ -38,9 +38,9 @@ namespace Upgrade
                 upload.TransferMode = Tftp.Net.TftpTransferMode.octet;
                 _dicTftpClient[upload] = row;
                 upload.Start(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                upload.OnError += Aa_OnError;
-                upload.OnFinished += Aa_OnFinished;
-                upload.OnProgress += Aa_OnProgress;
+                upload.OnError += Upload_OnError;
+                upload.OnFinished += Upload_OnFinished;
+                upload.OnProgress += Upload_OnProgress;
             }
             catch (Exception exc)
             {
@@ -78,9 +78,9 @@ namespace Upgrade
                 upload.TransferMode = Tftp.Net.TftpTransferMode.octet;
                 _dicTftpClient[upload] = row;
                 upload.Start(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                upload.OnError += Aa_OnError;
-                upload.OnFinished += Aa_OnFinished;
-                upload.OnProgress += Aa_OnProgress;
+                upload.OnError += Upload_OnError;
+                upload.OnFinished += Upload_OnFinished;
+                upload.OnProgress += Upload_OnProgress;
             }
             catch (Exception exc)
             {

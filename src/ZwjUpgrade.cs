@@ -463,31 +463,31 @@ namespace Upgrade
                 return ZWjVersion.ZWJ_4S_1X;
             }
 
-             string str41= System.IO.Path.GetFileName(strVer).Substring(0, 4);
-            if (str41.ToUpper() == "4S_2")
+             string strPrefix= System.IO.Path.GetFileName(strVer).Substring(0, 4);
+            if (strPrefix.ToUpper() == "4S_2")
             {
                 return ZWjVersion.ZWJ_4S_2X;
             }
-            else if (str41.ToUpper() == "4S_8")
+            else if (strPrefix.ToUpper() == "4S_8")
             {
                 return ZWjVersion.ZWJ_4S_8X;
             }
-            else if (str41.ToUpper() == "4S_N")
+            else if (strPrefix.ToUpper() == "4S_N")
 	        {
                 return ZWjVersion.ZWJ_4S_N;
 	        }
-            else if (str41.ToUpper() == "4S_1")
+            else if (strPrefix.ToUpper() == "4S_1")
             {
                 return ZWjVersion.ZWJ_4S_1X;
             }
-            else if (str41.ToUpper() == "4S_4")
+            else if (strPrefix.ToUpper() == "4S_4")
             {
                 return ZWjVersion.ZWJ_4S_4X;
             }
-            else if (str41.ToUpper() == "4S_5")
+            else if (strPrefix.ToUpper() == "4S_5")
             {
                 return ZWjVersion.ZWJ_4S_5X;
-            }else if (str41.ToUpper() == "6S_0")
+            }else if (strPrefix.ToUpper() == "6S_0")
             {
                 return ZWjVersion.ZWJ_6S_0X;
             }
@@ -805,10 +805,10 @@ namespace Upgrade
         private bool CheckZwjVer(string strOldVer,string strBinVer)
         {
             string strNewVerNode = "00";
-            var  revovCnt=strBinVer.Split('_');
-            if (revovCnt.Count()>=5)
+            var  newCnt=strBinVer.Split('_');
+            if (newCnt.Count()>=5)
             {
-                strNewVerNode = revovCnt[4];
+                strNewVerNode = newCnt[4];
             }
 
             string strOldVerNode = "00";
@@ -1027,15 +1027,15 @@ namespace Upgrade
                 List<int> ctrlLightList = new List<int>();
                 foreach (UpdateDevInfo row in selectRows)
                 {
-                    Common.Device t = row.OldDev;
+                    Common.Device dev = row.OldDev;
                     //选上的每一台中位机
-                    if (null != t && DicLastRecDf.ContainsKey(t.DevUid))
+                    if (null != dev && DicLastRecDf.ContainsKey(dev.DevUid))
                     {
-                        if ((DateTime.Now - DicLastRecDf[t.DevUid]).TotalSeconds <= 60)
+                        if ((DateTime.Now - DicLastRecDf[dev.DevUid]).TotalSeconds <= 60)
                         {
-                            if (!ctrlLightList.Contains(t.DevID))
+                            if (!ctrlLightList.Contains(dev.DevID))
                             {
-                                ctrlLightList.Add(t.DevID);
+                                ctrlLightList.Add(dev.DevID);
                             }
                         }
                     }
