@@ -66,7 +66,7 @@ namespace Upgrade
                     // 调整进度条
                     if (row.FileWriter == null)
                     {
-                        UpdateProgress(row, row.CurrZwjFileIndex * SIZE_ES_HEAD / row.ListZwjFileName.Count);
+                        UpdateProgress(row, row.CurrZwjFileIndex * 100 / row.ListZwjFileName.Count);
 
                         ReleaseTempFile(row);
 
@@ -280,7 +280,7 @@ namespace Upgrade
                 else
                 {
                     // 直接设置为最大进度，防止界面看上去一直停留在某个进度上
-                    UpdateProgress(row, SIZE_ES_HEAD);
+                    UpdateProgress(row, 100);
 
                     LogFile.LogHit(
                         string.Format("设备{0} 平滑升级所有中位机文件发送完成:{1}", row.DevId, msg.FileEndFlag)

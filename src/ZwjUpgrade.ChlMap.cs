@@ -436,7 +436,7 @@ namespace Upgrade
                     LogFile.LogErr(string.Format("{0} 文件标识错误:{1}", strPath, szFlag));
                     return false;
                 }
-                if (esHead.btVer != 1)
+                if (esHead.btVer != ES_VER1)
                 {
                     LogFile.LogErr(string.Format("{0} 暂不支持文件版本:{1}", strPath, esHead.btVer));
                     return false;

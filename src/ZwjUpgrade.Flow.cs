@@ -608,7 +608,7 @@ namespace Upgrade
             {
                 if (t == UpdateZwjStatus.type.Finish)
                 {
-                    row.Progress = SIZE_ES_HEAD;
+                    row.Progress = 100;
                     CheckFinish();
                 }
                 else
@@ -678,8 +678,8 @@ namespace Upgrade
 
         protected void UpdateProgress(UpdateDevInfo row, int nProgress)
         {
-            if (nProgress > SIZE_ES_HEAD)
-                nProgress = SIZE_ES_HEAD;
+            if (nProgress > 100)
+                nProgress = 100;
 
             row.Progress = nProgress;
             Refresh();

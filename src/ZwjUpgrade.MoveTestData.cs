@@ -68,7 +68,7 @@ namespace Upgrade
             int nDelay = 0;
             while (!downloadMgr.IsDownloadFinish)
             {
-                Thread.Sleep(SIZE_ES_HEAD);
+                Thread.Sleep(100);
                 ++nDelay;
                 if (nDelay >= 30000 * 10)
                 {

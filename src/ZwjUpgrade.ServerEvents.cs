@@ -630,11 +630,11 @@ namespace Upgrade
                 }
                 else
                 {
-                    int progress = curPacketIdx*SIZE_ES_HEAD/totalPackNum;
+                    int progress = curPacketIdx*100/totalPackNum;
                     uint uid = ValueValidate.MakeDevUid(e.DevType, (int)e.DevID);
                     if (!_dicProgress.ContainsKey(uid) || _dicProgress[uid] != progress)
                     {
-                        UpdateProgress(row, curPacketIdx*SIZE_ES_HEAD/totalPackNum);
+                        UpdateProgress(row, curPacketIdx*100/totalPackNum);
                         bchanged = true;
                     }
                     _dicProgress[uid] = progress;
@@ -754,7 +754,7 @@ namespace Upgrade
                 }
                 else
                 {
-                    UpdateProgress(row, SIZE_ES_HEAD);
+                    UpdateProgress(row, 100);
                     if (row.UpgradeStatus == UpdateZwjStatus.type.SetTftp)
                     {
                         if (row.UpdateTypee == UpdateDevInfo.UpdateType.ZWJ_4S_1X_To_2X)
