@@ -39,11 +39,6 @@ namespace Upgrade
             AdapterMap,
             Failed, 
             Finish, 
-
-            sendPara = Wait,
-            TftpUpgrade = OldZwjInfo,
-            GetZWJInfo = Failed,
-            ToSetMoveChl = WaitRestart,
         }
         private type _value;
         public type Value { get { return _value; } set { _value = value; } }

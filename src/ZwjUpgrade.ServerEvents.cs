@@ -355,7 +355,7 @@ namespace Upgrade
                     var row = LookForRow(e.DevID, true);
                     if (row != null)
                     {
-                        if (row.UpgradeStatus < UpdateZwjStatus.type.ToSetMoveChl)
+                        if (row.UpgradeStatus < UpdateZwjStatus.type.WaitRestart)
                         {
                             LogFile.LogErr(string.Format("设备{0}当前状态为{1}", e.DevID, row.UpgradeStatus));
                         }
@@ -472,7 +472,7 @@ namespace Upgrade
             {
                 foreach (UpdateDevInfo row in GetSelectRows())
                 {
-                    if (row.UpgradeStatus >= UpdateZwjStatus.type.TftpUpgrade && row.UpgradeStatus < UpdateZwjStatus.type.GetZWJInfo)
+                    if (row.UpgradeStatus >= UpdateZwjStatus.type.OldZwjInfo && row.UpgradeStatus < UpdateZwjStatus.type.Failed)
                     {
                         SendUpgradeResult(false, string.Format("设备类型:{0},设备号:{1},当前状态{2},服务器掉线，升级失败", row.OldDevType, row.DevId, row.UpgradeStatus));
                         SetStatus(row, UpdateZwjStatus.type.Failed, string.Format(Resource1.failed, UpdateZwjStatus.Text(row.UpgradeStatus) + " - " + Resource.svrOffline));
@@ -794,7 +794,7 @@ namespace Upgrade
             }
             if (_isRunningUpdate)
             {
-                if (row.UpgradeStatus >= UpdateZwjStatus.type.ToSetMoveChl)
+                if (row.UpgradeStatus >= UpdateZwjStatus.type.WaitRestart)
                 {
                     Device olddev = row.OldDev;
                     if (olddev != null)

@@ -917,7 +917,7 @@ namespace Upgrade
             {
                 if (_type == Type.UpgradeSmooth||_type==Type.BackupData||_type==Type.Recovery)
                 {
-                    if (row.UpgradeStatus > UpdateZwjStatus.type.sendPara
+                    if (row.UpgradeStatus > UpdateZwjStatus.type.Wait
                         && row.UpgradeStatus < UpdateZwjStatus.type.Failed)
                     {
                         iUpgradingCount++;
