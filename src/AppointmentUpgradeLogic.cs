@@ -127,7 +127,7 @@ namespace Upgrade
             int nUpdate = 0;
             foreach (var update in listUpgrade)
             {
-                if ((object)update != objUpgradeWnd)
+                if (update != objUpgradeWnd)
                 {
                     if (update is ZwjUpdateAll zwj)
                     {
@@ -237,10 +237,9 @@ namespace Upgrade
                         {
                             foreach (var id in zwj.ListDevID)
                             {
-                                Int32 sid = id;
-                                if (!zReErrorList.Contains(sid))
+                                if (!zReErrorList.Contains(id))
                                 {
-                                    zReErrorList.Add(sid);
+                                    zReErrorList.Add(id);
                                 }
                             }
                         }
@@ -248,10 +247,9 @@ namespace Upgrade
                         {
                             foreach (var id in zwj.ListDevID)
                             {
-                                Int32 sid = id;
-                                if (!zRunErrorList.Contains(sid))
+                                if (!zRunErrorList.Contains(id))
                                 {
-                                    zRunErrorList.Add(sid);
+                                    zRunErrorList.Add(id);
                                 }
                             }
                         }
@@ -263,10 +261,9 @@ namespace Upgrade
                         {
                             foreach (var id in xwj.Upgrade.ListDevID)
                             {
-                                Int32 sid = id;
-                                if (!zReErrorList.Contains(sid))
+                                if (!zReErrorList.Contains(id))
                                 {
-                                    zReErrorList.Add(sid);
+                                    zReErrorList.Add(id);
                                 }
                             }
                         }
@@ -274,10 +271,9 @@ namespace Upgrade
                         {
                             foreach (var id in xwj.Upgrade.ListDevID)
                             {
-                                Int32 sid = id;
-                                if (!zRunErrorList.Contains(sid))
+                                if (!zRunErrorList.Contains(id))
                                 {
-                                    zRunErrorList.Add(sid);
+                                    zRunErrorList.Add(id);
                                 }
                             }
                         }

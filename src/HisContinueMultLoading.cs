@@ -633,7 +633,7 @@ namespace Upgrade
                     AdapterInfo info = XmlAdapter.GetAdapterInfoFromXmlStr(task.Step.XmlInfo.AdapterXmlInfo);
                     AdapterRtDf afp = XmlStep.LoadStepAdapterRtDf(task.Step.XmlInfo.AdapterMapXmlInfo);
 
-                    Device dev = (_iclient as Client).LookForDev(task.Chl.DevType, task.Chl.DevID);
+                    Device dev = _iclient.LookForDev(task.Chl.DevType, task.Chl.DevID);
 
                     if (info != null && afp != null && afp.HasValue())
                     {

@@ -779,7 +779,7 @@ namespace Upgrade
                     string msg = string.Empty;
                     if (continueLosts.Count() > 0)
                     {
-                        msg = string.Format(string.Format(Resource.Resource1.ChlContinueFailed, string.Join(",", continueLosts.Select(p => { return p.ToString(); }))));
+                        msg = string.Format(Resource.Resource1.ChlContinueFailed, string.Join(",", continueLosts.Select(p => { return p.ToString(); })));
                         _tip.TipMsgColor = Color.Red;
                     }
                     else

@@ -713,8 +713,7 @@ namespace Upgrade
 
                 PacketSetRemarkInfo msg = new PacketSetRemarkInfo((byte)row.OldDevType);
                 msg.DevID = sDevID;
-                string oldVer = row.OldVerStr;
-                msg.Remark = StrChg.StrToByte(oldVer);
+                msg.Remark = StrChg.StrToByte(row.OldVerStr);
 
 
                 row.ClientUpgrade.SendCmd(msg);
@@ -789,7 +788,7 @@ namespace Upgrade
                         return; 
                     }
                     SetStatus(row, UpdateZwjStatus.type.OldZwjPN);
-                    OnAfterGetSn(row, sDevID, ((BTSPLUS.TRespGetDeviceInfo)(object)dev.DevInfoPlus).DeviceInfo.SN.ToStringUtf8());
+                    OnAfterGetSn(row, sDevID, dev.DevInfoPlus.DeviceInfo.SN.ToStringUtf8());
                 }
                 else
                 {

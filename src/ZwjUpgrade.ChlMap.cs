@@ -227,7 +227,7 @@ namespace Upgrade
         #region 通信处理 数据库
         private void RunSendMapToSvr(UpdateDevInfo row)
         {
-            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
+            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
             DataView dataView = MySqlHelper.Execute(this._client.SvrIP, strCmdTrans, false);
             if (dataView.Count <= 0)
             {
@@ -248,7 +248,7 @@ namespace Upgrade
                 listMap.Add(item);
             }
 
-            strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, (int)row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
+            strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
             dataView = MySqlHelper.Execute(this._client.SvrIP, strCmdTrans, false);
             List<PacketDelChlMap.ChlMap> listDelMap = new List<PacketDelChlMap.ChlMap>();
 
@@ -307,12 +307,12 @@ namespace Upgrade
         private void RunSend4XMap(UpdateDevInfo row)
         {
             //总线类型映射
-            MySql.ZwjUpgradeMoveBusIndexMap(this._client.SvrIP, row.NewDevType, row.OldDevType, (int)row.DevId);
+            MySql.ZwjUpgradeMoveBusIndexMap(this._client.SvrIP, row.NewDevType, row.OldDevType, row.DevId);
 
             //扩展适配器地址映射
-            MySql.ZwjUpgradeMoveExternalAdapterMapMap(this._client.SvrIP, row.NewDevType, row.OldDevType, (int)row.DevId);
+            MySql.ZwjUpgradeMoveExternalAdapterMapMap(this._client.SvrIP, row.NewDevType, row.OldDevType, row.DevId);
 
-            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
+            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
             DataView dataView = MySqlHelper.Execute(this._client.SvrIP, strCmdTrans, false);
             if (dataView.Count <= 0)
             {
@@ -504,9 +504,9 @@ namespace Upgrade
         private void RunSend8XMap(UpdateDevInfo row)
         {
             //总线类型映射
-            MySql.ZwjUpgradeMoveBusIndexMap(this._client.SvrIP, row.NewDevType, row.OldDevType, (int)row.DevId);
+            MySql.ZwjUpgradeMoveBusIndexMap(this._client.SvrIP, row.NewDevType, row.OldDevType, row.DevId);
 
-            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
+            string strCmdTrans = "select * from bts612_chlmap where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId) + " order by unit_id asc ,chl_map_id asc, aux_chl_map_id asc";
             DataView dataView = MySqlHelper.Execute(this._client.SvrIP, strCmdTrans, false);
             if (dataView.Count <= 0)
             {

@@ -203,7 +203,7 @@ namespace Upgrade
 
             string strSql;
             //8000设置温箱映射
-            strSql = "SELECT * FROM thermostat_map WHERE dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, (int)row.DevId) + " ORDER BY thermostat_id ASC,floor_id ASC ";
+            strSql = "SELECT * FROM thermostat_map WHERE dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, row.DevId) + " ORDER BY thermostat_id ASC,floor_id ASC ";
             DataView dvResult = MySqlHelper.Execute(Client.SvrIP, strSql);
             for (int i = 0; i < dvResult.Count; ++i)
             {
@@ -240,7 +240,7 @@ namespace Upgrade
             }
 
             //7000时恒温箱设置温箱映射
-            strSql = "SELECT * FROM thermostat_map WHERE dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId) + " ORDER BY thermostat_id ASC,floor_id ASC ";
+            strSql = "SELECT * FROM thermostat_map WHERE dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId) + " ORDER BY thermostat_id ASC,floor_id ASC ";
             dvResult = MySqlHelper.Execute(Client.SvrIP, strSql);
             for (int i = 0; i < dvResult.Count; ++i)
             {
@@ -256,7 +256,7 @@ namespace Upgrade
                 item.DevID = row.DevId;
                 if (DevType.IsPlus(item.DevType))
                 {
-                    Channel chl = _client.LookForChl(row.OldDevType, (int)row.DevId, nUnitID, nChlID);
+                    Channel chl = _client.LookForChl(row.OldDevType, row.DevId, nUnitID, nChlID);
                     if (chl == null)
                     {
                         LogFile.LogErr(string.Format("查找通道{0}-{1}-{2}-{3}失败", row.OldDevType, row.DevId, nUnitID, nChlID));
@@ -405,11 +405,11 @@ namespace Upgrade
         private void RunAdapterMap(UpdateDevInfo row)
         {
             //移动外部设备转换器
-            MySql.ZwjUpgradeMoveExternalAdapterMapMap(Client.SvrIP, row.NewDevType, row.OldDevType, (int)row.DevId);
+            MySql.ZwjUpgradeMoveExternalAdapterMapMap(Client.SvrIP, row.NewDevType, row.OldDevType, row.DevId);
 
             //查询适配器地图
             List<AdapterMapItem> listAdapterMap = MySql.GetChlAdapterMapFromSql(Client.SvrIP
-                , new List<string> { string.Format("dev_uid = {0}", ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId)) });
+                , new List<string> { string.Format("dev_uid = {0}", ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId)) });
             bool needUpdateAdapter = false;
             if (listAdapterMap == null || listAdapterMap.Count <= 0)
             {
@@ -477,7 +477,7 @@ namespace Upgrade
             row.DicFaildeParalChl = new Dictionary<long, List<Channel>>();
 
             //8000新的并联
-            string strSql = "select * from multichl where dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, (int)row.DevId);
+            string strSql = "select * from multichl where dev_uid = " + ValueValidate.MakeDevUid((byte)row.NewDevType, row.DevId);
             List<Tuple<string, Channel>> listTable = new List<Tuple<string, Channel>>();
             DataView dvResult = MySqlHelper.Execute(Client.SvrIP, strSql);
             if (dvResult.Count > 0)
@@ -496,8 +496,7 @@ namespace Upgrade
                 }
 
                 foreach (var listChl in listTable
-                                        .GroupBy(table => { return table.Item1; })
-                                        .Select(newTable => newTable))
+                                        .GroupBy(table => { return table.Item1; }))
                 {
                     List<Channel> listSub = new List<Channel>();
                     foreach (Tuple<string, Channel> item in listChl)
@@ -510,7 +509,7 @@ namespace Upgrade
             }
 
             //7000新的并联
-            strSql = "select * from multichl where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, (int)row.DevId);
+            strSql = "select * from multichl where dev_uid = " + ValueValidate.MakeDevUid((byte)row.OldDevType, row.DevId);
             List<Tuple<string, Channel>> listTable2 = new List<Tuple<string, Channel>>();
             dvResult = MySqlHelper.Execute(Client.SvrIP, strSql);
             if (dvResult.Count > 0)
@@ -529,8 +528,7 @@ namespace Upgrade
                 }
 
                 foreach (var listChl in listTable2
-                                        .GroupBy(table => { return table.Item1; })
-                                        .Select(newTable => newTable))
+                                        .GroupBy(table => { return table.Item1; }))
                 {
                     List<Channel> listSub = new List<Channel>();
                     foreach (Tuple<string, Channel> item in listChl)

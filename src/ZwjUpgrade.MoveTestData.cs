@@ -213,8 +213,8 @@ namespace Upgrade
             string strMsg = string.Empty;
             if (failedList.Count() > 0)
             {
-                strMsg = string.Format(string.Format(Resource1.ChlContinueFailed,
-                    string.Join(",", failedList.Select(p => p.ToString()))));
+                strMsg = string.Format(Resource1.ChlContinueFailed,
+                    string.Join(",", failedList.Select(p => p.ToString())));
             }
             SetStatus(objRow as UpdateDevInfo, UpdateZwjStatus.type.Finish, strMsg);
         }

@@ -77,7 +77,7 @@ namespace Upgrade
         
         private void Upload_OnError(ITftpTransfer transfer, TftpTransferError error)
         {
-            LogFile.LogHit(string.Format("TFTP客户端错误日志：{0} {1}", transfer.Filename, error.ToString(), "iso-8859-1", "GBK"));
+            LogFile.LogHit(string.Format("TFTP客户端错误日志：{0} {1}", transfer.Filename, error.ToString()));
             if (_dicTftpClient.ContainsKey(transfer))
             {
                 if (_dicTftpClient[transfer].UpgradeStatus == UpdateZwjStatus.type.SendTftpUpgradeFile)
@@ -312,7 +312,7 @@ namespace Upgrade
                     {
                         string strVer = StrChg.ByteToStr(ver, true);
                         row.OldVerStr = strVer;
-                        Device dev = _client.LookForDev((DevType.type)(int)e.DevType, e.DevID);
+                        Device dev = _client.LookForDev((DevType.type)e.DevType, e.DevID);
                         if (dev != null)
                         {
                             row.GUID = dev.ZwjGuid;
@@ -368,7 +368,7 @@ namespace Upgrade
                             }
                         }
                     }
-                    Device dev = _client.LookForDev((DevType.type)(int)e.DevType, e.DevID);
+                    Device dev = _client.LookForDev((DevType.type)e.DevType, e.DevID);
                     if (dev != null && row != null)
                     {
                         SetZwjGuid(row, dev.ZwjGuid);
@@ -631,7 +631,7 @@ namespace Upgrade
                 else
                 {
                     int progress = curPacketIdx*100/totalPackNum;
-                    uint uid = ValueValidate.MakeDevUid(e.DevType, (int)e.DevID);
+                    uint uid = ValueValidate.MakeDevUid(e.DevType, e.DevID);
                     if (!_dicProgress.ContainsKey(uid) || _dicProgress[uid] != progress)
                     {
                         UpdateProgress(row, curPacketIdx*100/totalPackNum);

@@ -361,7 +361,7 @@ namespace Upgrade
                             return;
                         }
 
-                        OnAfterGetSn(row, sDevID, (dev.DevInfoPlus as BTSPLUS.TRespGetDeviceInfo).DeviceInfo.SN.ToStringUtf8());
+                        OnAfterGetSn(row, sDevID, dev.DevInfoPlus.DeviceInfo.SN.ToStringUtf8());
                     }
                     else
                     {

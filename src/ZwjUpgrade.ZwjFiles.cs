@@ -21,7 +21,6 @@ namespace Upgrade
         {
             try
             {
-                string tempPath = TftpPath;
                 _client.SendSetTftp(row.OldDevType, row.DevId, FtpUpgradeType.UpgradeType.IMAGE, TftpDir,
                     TFTP_PORT);
 
@@ -29,7 +28,7 @@ namespace Upgrade
                     TftpDir));
 
                 Thread.Sleep(1000);
-                string filePath = tempPath + "/release/update/update.img";
+                string filePath = TftpPath + "/release/update/update.img";
 
                 Tftp.Net.TftpClient client = new Tftp.Net.TftpClient(IPAddress.Parse(row.DevIP), TFTP_PORT);
                 LogFile.LogHit("tftp发送文件:" + filePath);

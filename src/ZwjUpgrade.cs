@@ -399,7 +399,7 @@ namespace Upgrade
         {            
                 if (true == IsFinish())
                 {
-                   if ((int)Typee >=(int) Type.reserveWait)
+                   if (Typee >= Type.reserveWait)
                     {
                       
                        Typee = Type.reserveFinish;
@@ -511,9 +511,7 @@ namespace Upgrade
             {
                 return ZWjVersion.ZWJ_4S_1X;
             }
-            string verStr = row.OldVerStr;
-
-            return GetZwjVerType(verStr);
+            return GetZwjVerType(row.OldVerStr);
 
         }
 
@@ -558,8 +556,7 @@ namespace Upgrade
         /// <returns></returns>
         protected int GetZwjOldSubVer(UpdateDevInfo row)
         {
-            string verStr = row.OldVerStr;
-            return GetBinSubVer(verStr);
+            return GetBinSubVer(row.OldVerStr);
         }
 
         public static string Text(Type t)
