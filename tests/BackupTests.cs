@@ -26,7 +26,7 @@ namespace Tests
             }));
         }
 
-        // Job 5: each machine's flash files land on the server, byte for byte.
+        // Each machine's flash files land on the server, byte for byte.
         [Fact]
         public void BackupStoresTheFlashFilesOfEachMachine()
         {
@@ -45,7 +45,7 @@ namespace Tests
             }
         }
 
-        // Job 6: recovery to an earlier backup writes its files back to the machine, which restarts.
+        // Recovery to an earlier backup writes its files back to the machine, which restarts.
         [Fact]
         public void RecoveryWritesTheChosenBackupBack()
         {

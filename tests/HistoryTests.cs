@@ -23,7 +23,7 @@ namespace Tests
             return rig;
         }
 
-        // Job 7: both running channels of a 4X machine continue on the 8X machine from their ES files
+        // Both running channels of a 4X machine continue on the 8X machine from their ES files
         // (its thermostat map is removed from the old type on the way).
         [Fact]
         public void Smooth8XContinuesEachRunningChannelFromItsEsFile()
@@ -52,7 +52,7 @@ namespace Tests
             }
         }
 
-        // Job 9: a host continues four channels; the offline and the locked one are refused with their reasons,
+        // A host continues four channels; the offline and the locked one are refused with their reasons,
         // and the one whose record was cut off while written is refused too.
         [Fact]
         public void BatchContinuationChecksEachChannel()

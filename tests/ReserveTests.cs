@@ -65,7 +65,7 @@ namespace Tests
             return wnd;
         }
 
-        // Job 8: two reserved tasks start when their fixtures are ready and report their finish.
+        // Two reserved tasks start when their fixtures are ready and report their finish.
         [Fact]
         public void ReservedTasksStartWhenTheirFixtureIsReady()
         {

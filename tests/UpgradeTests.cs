@@ -11,7 +11,7 @@ namespace Tests
     public class UpgradeTests
     {
 
-        // Job 3: a 4S_4 package over a 4S_4 machine: backup, TFTP push of update.img, install, restart, Finish.
+        // A 4S_4 package over a 4S_4 machine: backup, TFTP push of update.img, install, restart, Finish.
         [Fact]
         public void DirectUpgradeOf4XMachinePushesTheImageAndFinishes()
         {
@@ -28,7 +28,7 @@ namespace Tests
             }
         }
 
-        // Job 4: a 4S_1 .bin package, smooth, over a 1X machine: backup, packets, restart, Finish.
+        // A 4S_1 .bin package, smooth, over a 1X machine: backup, packets, restart, Finish.
         [Fact]
         public void SmoothUpgradeOf1XMachineSendsTheBinAndFinishes()
         {
@@ -54,7 +54,7 @@ namespace Tests
             }
         }
 
-        // Job 10: a machine that refuses the image (MD5 error 201) fails its row and notifies the host.
+        // A machine that refuses the image (MD5 error 201) fails its row and notifies the host.
         [Fact]
         public void RefusedImageFailsTheRowAndRaisesTheResult()
         {
@@ -108,7 +108,7 @@ namespace Tests
             }
         }
     
-        // Job 3, cross-generation: 2X to 4X (restart as the new type, flash archive pushed, second restart, re-map).
+        // Cross-generation: 2X to 4X (restart as the new type, flash archive pushed, second restart, re-map).
         [Fact]
         public void DirectUpgradeOf2XTo4XRemapsTheNewDevice()
         {

@@ -7,7 +7,7 @@ namespace Tests
 {
     public class VersionRuleTests
     {
-        // Job 3 rule: a 4S_2 package only goes over a 2X machine from sub-version 11 on.
+        // A 4S_2 package only goes over a 2X machine from sub-version 11 on.
         [Fact]
         public void Package4S2OverA2XMachineNeedsSubVersion11()
         {

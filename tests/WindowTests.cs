@@ -41,7 +41,7 @@ namespace Tests
 
         private void Click(string name) { Ui.Do(() => Ui.Field<ToolStripMenuItem>(_form, name).PerformClick()); }
 
-        // Job 1: rows from the server, running channels marked by the style, "show all devices".
+        // Rows from the server, running channels marked by the style, "show all devices".
         [Fact]
         public void WindowListsTheChosenMachinesAndMarksRunningOnes()
         {
@@ -65,7 +65,7 @@ namespace Tests
             Assert.True(Row(1).IsChecked);
         }
 
-        // Job 2: the folder of the package chosen with "..." is kept in BTS.ini and offered next time.
+        // The folder of the package chosen with "..." is kept in BTS.ini and offered next time.
         [Fact]
         public void ChosenPackageFolderIsOfferedNextTime()
         {
@@ -99,7 +99,7 @@ namespace Tests
             return Ui.Do(() => Ui.Field<TextBox>(_form, "txtZwjFile").Text);
         }
 
-        // Job 1: the window does not close while an upgrade runs.
+        // The window does not close while an upgrade runs.
         [Fact]
         public void WindowRefusesToCloseWhileUpgrading()
         {
