@@ -45,12 +45,18 @@ namespace Tests
                 Ui.Until(() => rig.Row(4).NewVerStr == "4S_1.06.00");
                 Assert.Equal(2, rig.Server.Backups[4][rig.Server.CurrentBackup[4]].Files.Count);
             }
-            // 1X to 2X from a zip: without its archiver (7za.exe) the backed-up flash can't be packed, so the row fails.
+            // 1X to 2X from a zip: the backed-up flash is packed with 7za.exe into the TFTP folder, the machine takes it with
+            // the package, installs the package after its new boot loader and reports the package's version.
+            // The module runs the archiver beside the program; under dotnet test that is the SDK's test host.
+            string archiver = Path.Combine(System.Windows.Forms.Application.StartupPath, "7za.exe");
+            if (!File.Exists(archiver)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7za.exe"), archiver);
             using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeSmooth, DevType.type.BTS8500, 7))
             {
-                Assert.Null(rig.Start(Rig.Package("4S_2.15.11.00_B_20240401_00")));
+                const string ver = "4S_2.15.11.00_B_20240401_00";
+                Assert.Null(rig.Start(Rig.Package(ver)));
                 rig.WaitDone();
-                Assert.Equal(string.Format(Common.Resource.Resource1.failed, UpdateZwjStatus.Text(UpdateZwjStatus.type.GetSvrFile)), rig.Row(7).ToolTip);
+                Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(7).UpgradeStatus);
+                Ui.Until(() => rig.Row(7).NewVerStr == ver);
             }
         }
 

@@ -83,8 +83,10 @@ namespace StandIn
             var ev = Event(NetEvent.type.evtSetTftp, m);
             ev.Result = ok ? 0u : 1u;
             Post(null, ev);
-            // A machine answers what it did with the folder or the received file only after doing it.
-            if (ok) Later(WorkMs, () => AfterSetTftp(m, type, folder));
+            // A machine answers what it did with the folder or the received file only after doing it; a 1X machine
+            // given IMAGE takes the package at once, as its new boot loader follows the answer.
+            if (ok && type == FtpUpgradeType.UpgradeType.IMAGE && m.Is1X) AfterSetTftp(m, type, folder);
+            else if (ok) Later(WorkMs, () => AfterSetTftp(m, type, folder));
         }
 
         private const int WorkMs = 200;
@@ -109,9 +111,10 @@ namespace StandIn
                     }
                     Restart(m, m.Device.ZwjVer, m.Device.DevType);
                     break;
+                case FtpUpgradeType.UpgradeType.IMAGE:
                 case FtpUpgradeType.UpgradeType.ZWJ:
                 case FtpUpgradeType.UpgradeType.zwjFolder:
-                    if (m.Is4XOrLater) break;
+                    if (m.Is4XOrLater || type == FtpUpgradeType.UpgradeType.IMAGE && !m.Is1X) break;
                     // A 2X machine being recovered fetches its own files from the PC's TFTP folder (<dir>/<id>/).
                     string own = Path.Combine(folder, m.Device.DevID.ToString(), m.ArchiveName);
                     if (File.Exists(own))
@@ -121,9 +124,10 @@ namespace StandIn
                         break;
                     }
                     // A 1X or 2X machine fetches the package the PC's TFTP folder holds; a 1X machine installs it
-                    // only after its new boot loader came (UpdateZwj).
+                    // only after its new boot loader came (UpdateZwj); given IMAGE (1X to 2X) it also needs its packed flash there.
                     string checkv = Path.Combine(folder, "release/checkv.img"), update = Path.Combine(folder, "release/update/update.img");
-                    if (!File.Exists(checkv) || !File.Exists(update))
+                    if (!File.Exists(checkv) || !File.Exists(update)
+                        || type == FtpUpgradeType.UpgradeType.IMAGE && !File.Exists(Path.Combine(folder, string.Format("flash_{0}.zip", m.Device.DevID))))
                     {
                         Progress(m, 202);
                         break;
