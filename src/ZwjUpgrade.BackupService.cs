@@ -119,7 +119,7 @@ namespace Upgrade
 
                     if (row.FStream.Length < nOffset + 1000)
                     {
-                        len = (int)nOffset + 1000 - (int)row.FStream.Length;
+                        len = (int)(row.FStream.Length - nOffset);
                     }
 
                     byte[] byData = row.FileReader.ReadBytes(len);
