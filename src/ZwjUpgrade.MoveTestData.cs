@@ -70,7 +70,7 @@ namespace Upgrade
             {
                 Thread.Sleep(100);
                 ++nDelay;
-                if (nDelay >= 30000 * 10)
+                if (nDelay >= 300 * 10)
                 {
                     LogFile.LogErr($"下载GUID文件超时");
                     break;
