@@ -187,6 +187,7 @@ namespace Upgrade
                 components.Dispose();
             }
             _upgrade.Release();
+            _timerVer?.Dispose();
 
             base.Dispose(disposing);
         }
@@ -726,6 +727,7 @@ namespace Upgrade
                 BeginInvoke(new DelegateCheckFinish(ShowTip));
                 return;
             }
+            _timerVer?.Dispose();
             _timerVer = new System.Timers.Timer(120000);
             _timerVer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Elapsed);
             _timerVer.Enabled = true;
