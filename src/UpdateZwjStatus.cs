@@ -79,6 +79,7 @@ namespace Upgrade
                 case type.Move: return Resource.MoveTestData;
                 case type.ResetMap: return Resource.SetMap;
                 case type.ChlParal: return Resource.paral;
+                case type.AdapterMap: return Resource.SendAdapterMap;
                 case type.Finish: return Resource.finish;
                 case type.Failed: return Resource.failed;
                 default: return "";

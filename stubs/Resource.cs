@@ -77,6 +77,7 @@ namespace Common.Resource
         public const string ReserExitprompt = ": their reserved middle-machine upgrades still wait. Leave anyway?";
         public const string select = "Select";
         public const string selectOneZwjRecovery = "Select one zwj recovery";
+        public const string SendAdapterMap = "Send adapter map";
         public const string SendAdapterMapFailed = "Send adapter map failed";
         public const string sendDevInfo = "Send dev info";
         public const string sendMap = "Send map";

@@ -133,7 +133,8 @@ namespace Tests
             }
         }
 
-        // A map and an adapter map without answer are sent again after their timeouts (the stand-in answers only the second).
+        // A map and an adapter map without answer are sent again after their timeouts (the stand-in answers only the second);
+        // the row names the adapter map step while it waits.
         [Fact]
         public void UnansweredMapIsSentAgain()
         {
@@ -141,6 +142,8 @@ namespace Tests
             {
                 rig.Server.DropMaps = 1;
                 Assert.Null(rig.Start(Rig.Package("4S_4.04.00.08_B_20240401_00")));
+                Ui.Until(() => rig.Row(6).UpgradeStatus == UpdateZwjStatus.type.AdapterMap, 60000);
+                Assert.Equal(R.SendAdapterMap, UpdateZwjStatus.Text(rig.Row(6).UpgradeStatus));
                 Ui.Until(() => rig.Upgrade.IsUpdateFinished, 90000);
                 Assert.Equal(UpdateZwjStatus.type.Finish, rig.Row(6).UpgradeStatus);
                 Assert.Equal(2, rig.Server.MapsReceived);
