@@ -44,6 +44,7 @@ namespace Upgrade
             catch (Exception exc)
             {
                 LogFile.LogErr(exc.ToString());
+                SetStatus(row, UpdateZwjStatus.type.Failed, string.Format("{0}:{1}", Common.Resource.Resource.sendUpgradeFileFailed, exc.Message));
             }
         }
 

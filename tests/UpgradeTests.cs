@@ -60,7 +60,8 @@ namespace Tests
             }
         }
 
-        // A machine that refuses the image (MD5 error 201) fails its row and notifies the host.
+        // A machine that refuses the image (MD5 error 201) fails its row and notifies the host;
+        // an image gone from the TFTP folder when it is to be sent fails the row too.
         [Fact]
         public void RefusedImageFailsTheRowAndRaisesTheResult()
         {
@@ -74,6 +75,14 @@ namespace Tests
                 var result = Assert.Single(rig.Results);
                 Assert.False(result.Success);
                 Assert.Contains(rig.Row(3), rig.Upgrade.GetFailedRow());
+            }
+            using (var rig = new Rig(Ui.Machines, ZwjUpgrade.Type.UpgradeDirect, DevType.type.BTS8510, 3))
+            {
+                Assert.Null(rig.Start(Rig.Package("4S_4.21.00_B_20240401_00")));
+                Ui.Until(() => rig.Row(3).UpgradeStatus != UpdateZwjStatus.type.Undefine);
+                File.Delete(Path.Combine(rig.Upgrade.TftpPath, "release/update/update.img"));
+                rig.WaitDone();
+                Assert.StartsWith(R.sendUpgradeFileFailed, rig.Row(3).ToolTip);
             }
         }
 
