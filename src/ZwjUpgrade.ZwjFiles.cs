@@ -600,7 +600,9 @@ namespace Upgrade
             if (!bRet)
             {
                 LogFile.LogErr(string.Format("设备{0} 平滑升级执行命令失败", row.DevId));
+                proc.Kill();
             }
+            proc.Dispose();
             return bRet;
         }
 
