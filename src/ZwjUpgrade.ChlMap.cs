@@ -356,7 +356,17 @@ namespace Upgrade
                 IntPtr pZip = Marshal.StringToHGlobalUni(strZipPath);
                 IntPtr pNewVer = Marshal.StringToHGlobalUni(row.NewVerStr);
                 LogFile.LogHit(string.Format("转换文件{0}到目录{1},版本:{2}", strsrcFilePath, strZipPath, row.NewVerStr));
-                UInt32 ret = (UInt32)CrossUpgrade(pSrc, pNewVer, pZip);
+                UInt32 ret;
+                try
+                {
+                    ret = (UInt32)CrossUpgrade(pSrc, pNewVer, pZip);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pSrc);
+                    Marshal.FreeHGlobal(pZip);
+                    Marshal.FreeHGlobal(pNewVer);
+                }
                 if (ret != 0)
                 {
                     string strReason = ret.ToString();
