@@ -96,7 +96,7 @@ namespace Upgrade
                 }
                 else
                 {
-                    LogFile.LogErr(string.Format("RunThreadTimeOut 当前流程无超时检查", row.UpgradeStatus));
+                    LogFile.LogErr(string.Format("RunThreadTimeOut 当前流程无超时检查:{0}", row.UpgradeStatus));
                 }
             }
             catch (ThreadAbortException)
@@ -219,7 +219,7 @@ namespace Upgrade
                     return;
 
                 default:
-                    LogFile.LogErr(string.Format("RunTimeOut 当前流程无超时检查", row.UpgradeStatus));
+                    LogFile.LogErr(string.Format("RunTimeOut 当前流程无超时检查:{0}", row.UpgradeStatus));
                     break;
             }
         }
